@@ -19,7 +19,6 @@ using Supabase.Gotrue;
 using Supabase.Postgrest;
 using Supabase.Realtime;
 using Supabase.Realtime.PostgresChanges;
-using Supabase.Storage;
 using Client = Supabase.Client;
 
 namespace ElneRo.Services;
