@@ -739,7 +739,7 @@ public static class SettingsService
     /// Returns null if either value is missing, the email is empty, or unprotecting fails (for
     /// example under another Windows user), because the exception is caught.
     /// </summary>
-    public static (string, string)? LoadAutoLoginCredentials()
+    public static (string Email, string Password)? LoadAutoLoginCredentials()
     {
         try
         {

@@ -19,26 +19,6 @@ namespace ElneRo.ViewModels
 {
     public partial class MainViewModel : ObservableObject, IRoomVm
     {
-        // ── 휴지통 필터 ──
-        [ObservableProperty] private string _trashFilterType = "all";
-
-        // ── 업데이트 관련 값 ──
-        [ObservableProperty] private bool _hasUpdate;
-        [ObservableProperty] private string _newVersion = "";
-        [ObservableProperty] private string _updateNotes = "";
-        [ObservableProperty] private List<string> _updateNoteLines = new();
-        [ObservableProperty] private bool _showUpdatePopup;
-        [ObservableProperty] private bool _isUpdating;
-        /// <summary>
-        /// Together with IsUpdating, this decides the derived ShowUrgentBanner, so both change
-        /// handlers below raise its notice.
-        /// </summary>
-        [ObservableProperty] private bool _isUrgentUpdate;
-        [ObservableProperty] private double _downloadProgress;
-
-        // ── 핀 고정 ──
-        [ObservableProperty] private MemoMessage? _pinnedMessage;
-
         partial void OnSelectedProjectChanged(Project? value)
         {
             RequestSessionSave?.Invoke();

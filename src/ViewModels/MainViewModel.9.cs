@@ -66,9 +66,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
     private static readonly TimeSpan MarkOverlap = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan GroupUnlockIdle = TimeSpan.FromMinutes(30);
 
-    private sealed record RoomDelta(List<MemoMessage> Changed, HashSet<string> Removed);
-
-    private sealed record Revalidation(RoomDelta Delta, List<MemoMessage> Full, string Mark);
+    private sealed record RoomDelta(List<MemoMessage> Rows, HashSet<string> Removed);
 
     /// <summary>
     /// Both ends must carry the double underscore, so "__x__" is hidden and "__x" stays visible;

@@ -24,6 +24,11 @@ public enum SearchResultKind
     Hashtag,
     Image,
     File,
+    SectionHeader,
+    Project,
+    Folder,
+    Tag,
+    Message,
 }
 
 public partial class SearchResultItem : ObservableObject

@@ -108,6 +108,5 @@ namespace ElneRo.Views
             return (s, e) => ClearRightClickHighlightIfCurrent(highlightedMsg);
         }
 
-        internal enum TagEnter { None, Now, AfterIme }
     }
 }

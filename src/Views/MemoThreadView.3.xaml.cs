@@ -714,16 +714,6 @@ namespace ElneRo.Views
     }
 
     /// <summary>
-    /// ReplaceLengthBeforeCaret is how many characters before the caret a completion replaces.
-    /// IsCommittedTag marks a match by the commit pattern instead of the inline one.
-    /// </summary>
-    internal readonly record struct HashTagTriggerState(
-        bool IsActive,
-        string Query,
-        int ReplaceLengthBeforeCaret,
-        bool IsCommittedTag);
-
-    /// <summary>
     /// The commit pattern is tried before the inline one, and code mode or empty text never
     /// triggers. A committed name replaces its length plus 2, so a 3-character name replaces 5. An
     /// inline query replaces its length plus 1, so "ab" replaces 3.

@@ -288,7 +288,7 @@ namespace ElneRo.Views
                 MemoMessage? msg = displayList[i] switch
                 {
                     MemoMessage m   => m,
-                    SeparatorItem s => Vm.MemoMessages.FirstOrDefault(x => x.Id == s.MemberId),
+                    SeparatorItem s => Vm.MemoMessages.FirstOrDefault(x => x.Id == s.MessageId),
                     _               => null
                 };
                 if (msg is null) continue;
