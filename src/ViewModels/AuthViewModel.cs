@@ -142,6 +142,43 @@ public partial class AuthViewModel : ObservableObject
         InfoMessage = "회원가입이 완료되었습니다. 로그인해 주세요.";
     }
 
+    private async Task DoLogin()
+    {
+        if (string.IsNullOrWhiteSpace(Username) || string.IsNullOrEmpty(Password))
+            throw new Exception("아이디와 비밀번호를 입력해주세요.");
+
+        var email = FakeEmail(Username);
+        Supabase.Gotrue.Session? session;
+        try { session = await _supabase.LoginAsync(email, Password); }
+        catch when (!Username.Contains('@'))
+        {
+            // Accounts made under the earlier domain still sign in with their plain username.
+            email = email.Replace($"@{EmailDomain}", $"@{LegacyEmailDomain}");
+            session = await _supabase.LoginAsync(email, Password);
+        }
+        if (session?.User is null)
+            throw new Exception("로그인에 실패했습니다.");
+
+        // The same derivation as signup; a key that does not match the one this device stored
+        // for the user would leave the memos unreadable, so the login stops there.
+        var userId = session.User.Id;
+        var key = CryptoService.DeriveKey(Password, userId);
+        if (!_keyStore.VerifyKey(key, userId))
+        {
+            await _supabase.LogoutAsync();
+            throw new Exception("로그인 비밀번호로 만든 키가 저장된 키와 다릅니다.");
+        }
+        _keyStore.StoreKey(key, userId);
+
+        SettingsService.SaveEmail(RememberEmail, Username.Trim());
+        SettingsService.SaveAutoLogin(AutoLogin);
+        if (AutoLogin) SettingsService.SaveAutoLoginCredentials(email, Password);
+        else SettingsService.ClearAutoLoginCredentials();
+
+        Password = "";
+        AuthSuccess?.Invoke(userId, key);
+    }
+
     [RelayCommand]
     private void ToggleMode()
     {
