@@ -7,20 +7,16 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 
 namespace ElneRo.Behaviors
 {
     internal static class FencedBlock
     {
-        private static readonly Regex _regex = new(@"^```(?<lang>[a-z]+)\r?\n(?<body>.*?)\r?\n?```\s*$",
-            RegexOptions.Compiled | RegexOptions.Singleline);
-
         public static string? Body(string? content, string lang)
         {
             if (string.IsNullOrEmpty(content)) return null;
-            var m = _regex.Match(content);
+            var m = CodeBlockParser._fencedRegex.Match(content);
             return m.Success && m.Groups["lang"].Value == lang ? m.Groups["body"].Value : null;
         }
 

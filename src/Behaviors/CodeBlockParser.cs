@@ -17,7 +17,7 @@ namespace ElneRo.Behaviors
         /// message that is nothing but one block matches; the optional newline before the closing
         /// fence accepts both ```sql\nSELECT 1``` and a fence on its own line.
         /// </summary>
-        private static readonly Regex _fencedRegex = new(@"^```(?<lang>[a-zA-Z0-9_+-]*)\r?\n(?<body>.*?)\r?\n?```\s*$",
+        internal static readonly Regex _fencedRegex = new(@"^```(?<lang>[a-zA-Z0-9_+-]*)\r?\n(?<body>.*?)\r?\n?```\s*$",
             RegexOptions.Compiled | RegexOptions.Singleline);
 
         public readonly record struct ParseResult(bool IsCode, string Language, string Body)
