@@ -1,0 +1,143 @@
+// The app's backend jobs through its own SupabaseService, AuthViewModel and R2UploadService,
+// against the running backend stand-in (started by .ci/run, or bash stubs/Backend/run.sh) at the
+// URLs in appsettings.json.
+using ElneRo.Services;
+using ElneRo.ViewModels;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Xunit;
+
+namespace ElneRo.Tests;
+
+public class BackendTests
+{
+    private static readonly JObject Config =
+        JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
+
+    private static async Task<SupabaseService> ServiceAsync()
+    {
+        var svc = new SupabaseService();
+        await svc.InitializeAsync((string)Config["Supabase"]!["Url"]!, (string)Config["Supabase"]!["AnonKey"]!);
+        return svc;
+    }
+
+    private static async Task<SupabaseService> SignedInAsync()
+    {
+        var svc = await ServiceAsync();
+        await svc.SignupAsync($"t{Guid.NewGuid():N}@tests.local", "password123");
+        return svc;
+    }
+
+    private static async Task<string> RoomAsync(SupabaseService svc)
+    {
+        var project = await svc.AddProjectAsync("P");
+        var folder = await svc.AddFolderAsync(project.Id, "F");
+        return (await svc.AddThreadRoomAsync(project.Id, folder.Id, "Room")).Id;
+    }
+
+    /// <summary>Invite codes are handed out by the backend's operators, here straight into its database.</summary>
+    private static async Task<string> InviteCodeAsync()
+    {
+        var code = Guid.NewGuid().ToString("N")[..10];
+        await using var db = NpgsqlDataSource.Create(Environment.GetEnvironmentVariable("ELNERO_DB")
+            ?? "Host=/tmp/elnero-pg;Port=55432;Username=postgres;Database=elnero");
+        await using var cmd = db.CreateCommand("INSERT INTO invite_codes (code) VALUES (@c)");
+        cmd.Parameters.AddWithValue("c", code);
+        await cmd.ExecuteNonQueryAsync();
+        return code;
+    }
+
+    [Fact]
+    public async Task SignUpNeedsAValidInviteCodeThenLoginRaisesAuthSuccessAndAWrongPasswordShowsTheError()
+    {
+        var vm = new AuthViewModel(await ServiceAsync(), new KeyStoreService());
+        string? signedIn = null;
+        vm.AuthSuccess += (userId, _) => signedIn = userId;
+        vm.IsSignup = true;
+        vm.Username = "u" + Guid.NewGuid().ToString("N")[..12];
+        vm.Password = vm.ConfirmPassword = "password123";
+        vm.InviteCode = "no-such-code";
+        await vm.SubmitCommand.ExecuteAsync(null);
+        Assert.Equal("가입 코드가 올바르지 않습니다.", vm.ErrorMessage);
+
+        vm.InviteCode = await InviteCodeAsync();
+        await vm.SubmitCommand.ExecuteAsync(null);
+        Assert.Equal("회원가입이 완료되었습니다. 로그인해 주세요.", vm.InfoMessage);
+        Assert.False(vm.IsSignup);
+
+        vm.Password = "wrong-password";
+        await vm.SubmitCommand.ExecuteAsync(null);
+        Assert.Equal("아이디 또는 비밀번호가 올바르지 않습니다.", vm.ErrorMessage);
+        Assert.Null(signedIn);
+
+        vm.Password = "password123";
+        await vm.SubmitCommand.ExecuteAsync(null);
+        Assert.Equal("", vm.ErrorMessage);
+        Assert.NotNull(signedIn);
+    }
+
+    [Fact]
+    public async Task ProjectsRoundTripAndADeletedProjectMovesToTheTrashUntilRestored()
+    {
+        var svc = await SignedInAsync();
+        await svc.AddProjectAsync("Alpha");
+        var beta = await svc.AddProjectAsync("Beta");
+        await svc.DeleteProjectAsync(beta.Id);
+
+        Assert.Equal(new[] { "Alpha" }, (await svc.LoadProjectsAsync()).Select(p => p.Name));
+        Assert.Equal(beta.Id, Assert.Single(await svc.LoadTrashAsync()).Id);
+
+        await svc.RestoreProjectAsync(beta.Id);
+        Assert.Equal(new[] { "Alpha", "Beta" }, (await svc.LoadProjectsAsync()).Select(p => p.Name));
+        Assert.Empty(await svc.LoadTrashAsync());
+    }
+
+    [Fact]
+    public async Task MemosRoundTripAndStorageBytesCountTheirAttachments()
+    {
+        var svc = await SignedInAsync();
+        var room = await RoomAsync(svc);
+        await svc.AddMemoAsync(room, "first", hasAttachment: true, attachmentBytes: 1234);
+        await svc.AddMemoAsync(room, "second");
+
+        Assert.Equal(new[] { "first", "second" }, (await svc.LoadMemoRowsAsync(room)).Select(r => r.Content).Order());
+        Assert.Equal(1234, await svc.GetMyStorageBytesAsync());
+        Assert.Empty(await (await SignedInAsync()).LoadProjectsAsync());
+    }
+
+    [Fact]
+    public async Task MemoChangesReachTheRoomsSubscription()
+    {
+        var svc = await SignedInAsync();
+        var room = await RoomAsync(svc);
+        var inserted = new TaskCompletionSource<string>();
+        var deleted = new TaskCompletionSource<string>();
+        await svc.SubscribeMemoChangesAsync(room, r => inserted.TrySetResult(r.Content), _ => { }, id => deleted.TrySetResult(id));
+        await svc.AddMemoAsync(await RoomAsync(svc), "other room");
+
+        var memo = await svc.AddMemoAsync(room, "live");
+        Assert.Equal("live", await inserted.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        await svc.DeleteMemoAsync(memo.Id);
+        Assert.Equal(memo.Id, await deleted.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task AttachmentUploadsComeBackAndAreDeletedAndAFullQuotaRefusesTheUpload()
+    {
+        var svc = await SignedInAsync();
+        var room = await RoomAsync(svc);
+        R2UploadService.Configure((string)Config["Upload"]!["ProxyUrl"]!, () => svc.AccessToken);
+        var path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.png");
+        var bytes = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+        await File.WriteAllBytesAsync(path, bytes);
+
+        var (url, size) = await R2UploadService.UploadAsync(path, room, "image/png");
+        Assert.Equal(bytes.Length, size);
+        Assert.Equal(bytes, (await R2UploadService.DownloadAsync(url, true)).Bytes);
+        await R2UploadService.DeleteAsync(url);
+        await Assert.ThrowsAsync<HttpRequestException>(() => R2UploadService.GetBytesAsync(url));
+
+        await svc.AddMemoAsync(room, "big file", hasAttachment: true, attachmentBytes: 200L * 1024 * 1024);
+        await Assert.ThrowsAsync<StorageQuotaExceededException>(() => R2UploadService.UploadAsync(path, room, "image/png"));
+    }
+}
