@@ -75,7 +75,7 @@ CREATE TABLE IF NOT EXISTS memo_messages (
     thread_room_id text NOT NULL,
     content text NOT NULL DEFAULT '',
     checked boolean NOT NULL DEFAULT false,
-    sort_order integer NOT NULL DEFAULT 0,
+    sort_order bigint,
     has_attachment boolean NOT NULL DEFAULT false,
     attachment_bytes bigint NOT NULL DEFAULT 0,
     tag_id text,

@@ -474,7 +474,7 @@ namespace ElneRo
             if (_supabase.IsLoggedIn)
             {
                 bool hasKey = _keyStore.LoadKeyFromDisk();
-                try { await _supabase.LoadProfileAsync(forceRefresh: true); }
+                try { await _supabase.LoadProfileAsync(throwOnError: true); }
                 catch (Exception netEx) when (IsNetworkError(netEx)) { return AutoLoginResult.Offline; }
                 catch { }
 
@@ -521,7 +521,7 @@ namespace ElneRo
 
             // From here the steps match the session route: profile refresh, the PIN check, then
             // the main window.
-            try { await _supabase.LoadProfileAsync(forceRefresh: true); }
+            try { await _supabase.LoadProfileAsync(throwOnError: true); }
             catch (Exception netEx) when (IsNetworkError(netEx)) { return AutoLoginResult.Offline; }
             catch { }
 

@@ -87,7 +87,7 @@ public class MemoMessageRow : BaseModel
     [Column("thread_room_id")] public string ThreadRoomId { get; set; } = "";
     [Column("content")] public string Content { get; set; } = "";
     [Column("checked")] public bool Checked { get; set; }
-    [Column("sort_order")] public int SortOrder { get; set; }
+    [Column("sort_order")] public long? SortOrder { get; set; }
     [Column("has_attachment")] public bool HasAttachment { get; set; }
     [Column("attachment_bytes")] public long AttachmentBytes { get; set; }
     [Column("tag_id")] public string? TagId { get; set; }

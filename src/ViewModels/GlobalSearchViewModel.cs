@@ -620,7 +620,7 @@ public partial class GlobalSearchViewModel : ObservableObject
 
                 // Room titles are left empty because every memo comes from the same room, whose
                 // title is already in the header.
-                int foundIndex = AddBubbles(memos.Select(m => (m.id, m.content, m.attachment, m.createdAt, m.isChecked,
+                int foundIndex = AddBubbles(memos.Select(m => (m.Id, m.Content, m.Attachment, m.CreatedAt, m.IsChecked,
                                                                ((string RoomTitle, string RoomId)?)("", room.Id))), around);
                 if (PreviewLines.Count == 0)
                     PreviewEmptyText = "아직 메모가 없습니다.";
@@ -692,13 +692,13 @@ public partial class GlobalSearchViewModel : ObservableObject
                 PreviewTitle = item.Title;
                 // The search result is reversed in place before it is shown, so the list then
                 // scrolls to the end.
-                var results = _main.SearchByTags(new() { item.ItemId }, PreviewCount, IncludeCompletedChats);
+                var results = _main.SearchByTags([item.ItemId], PreviewCount, IncludeCompletedChats);
                 results.Reverse();
                 AddBubbles(results.Select(h => (
-                    h.memoId, h.text, h.attachment, h.createdAt, false,
+                    h.Id, h.Text, h.Attachment, h.CreatedAt, false,
                     ((string RoomTitle, string RoomId)?)(
-                        _main.ThreadRooms.FirstOrDefault(r => r.Id == h.roomId)?.Title ?? "",
-                        _main.ThreadRooms.FirstOrDefault(r => r.Id == h.roomId) is ThreadRoom room && !IsHidden(room.Title) ? room.Id : null))), null);
+                        _main.ThreadRooms.FirstOrDefault(r => r.Id == h.ThreadRoomId)?.Title ?? "",
+                        _main.ThreadRooms.FirstOrDefault(r => r.Id == h.ThreadRoomId) is ThreadRoom room && !IsHidden(room.Title) ? room.Id : null))), null);
                 if (PreviewLines.Count == 0)
                     PreviewEmptyText = "이 태그가 달린 메모가 없습니다.";
                 else

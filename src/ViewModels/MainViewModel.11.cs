@@ -189,7 +189,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         MemoMessageRow memo;
         try
         {
-            memo = await _supabase.AddMemoAsync(room.Id, encryptedContent, false, hasAttachment, fileSize: fileSize, tagIds: tagIds, parentId: parentId);
+            memo = await _supabase.AddMemoAsync(room.Id, encryptedContent, false, hasAttachment, attachmentBytes: fileSize, tagIds: tagIds, parentId: parentId);
             // 전송 성공 → 네트워크 정상 신호
             ConnectivityService.Instance.ReportSuccess();
             await _supabase.TouchThreadRoomAsync(room.Id);

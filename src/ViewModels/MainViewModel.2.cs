@@ -366,7 +366,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         // For example, "• Fix A,\n• Fix B" gives "Fix A" and "Fix B". A comma inside one sentence
         // also splits it.
         UpdateNoteLines = info.Notes
-            .Split(['\n', ','], StringSplitOptions.RemoveEmptyEntries)
+            .Split(new[] { '\n', ',' }, StringSplitOptions.RemoveEmptyEntries)
             .Select(l => l.Trim().TrimStart('•', ' ', '\t').Trim())
             .Where(l => l.Length > 0)
             .ToList();

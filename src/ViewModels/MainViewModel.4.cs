@@ -122,7 +122,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             // fetched rows, X is appended. A local-only memo whose id the server already returned
             // is skipped, so no id appears twice.
             if (_pageSnapshots.TryGetValue(roomId, out var snap))
-                built.AddRange(snap.memos.Where(m => RoomVmHelpers.IsLocalOnly(m)
+                built.AddRange(snap.Messages.Where(m => RoomVmHelpers.IsLocalOnly(m)
                     && built.All(x => x.Id != m.Id)));
             _memoCache[roomId] = built;
             // When no mark could be read, the old mark is removed so it is not paired with content

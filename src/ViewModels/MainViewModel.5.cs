@@ -558,7 +558,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             // files were uploading is discarded instead of sent.
             if (tempMsgs[i].IsDeleteRequested)
             {
-                await DiscardDeletedTempAsync(tempMsgs[i], room.Id, "");
+                await DiscardDeletedTempAsync(tempMsgs[i], room.Id, "", null);
                 continue;
             }
             // Flags switch from pending to uploading only when this file's turn comes; later files

@@ -99,8 +99,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
                 // The copy is encrypted again from the plain text with the current key.
                 var enc = CryptoService.Encrypt(key, m.Content);
                 var newRow = await _supabase.AddMemoAsync(
-                    targetRoomId, enc, m.Checked, isAttachment: false, sortOrder: 0,
-                    tagIds: m.TagIds, mergeKey: null);
+                    targetRoomId, enc, m.Checked, hasAttachment: false, tagIds: m.TagIds);
 
                 // If the original cannot be deleted, the new copy is deleted so the memo is not
                 // left in both rooms. The memo is then treated as failed and restored.
@@ -244,7 +243,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             {
                 try
                 {
-                    foreach (var id in successIds) _recentlyMovedAwayIds.TryRemove(id, out _);
+                    foreach (var id in successIds) _recentlyMovedAwayIds.TryRemove(id, out byte _);
                 }
                 catch { }
             });
@@ -419,7 +418,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             // does not wait for it.
             _ = Task.Delay(30_000).ContinueWith(_ =>
             {
-                try { foreach (var id in deletedIds) _recentlyMovedAwayIds.TryRemove(id, out _); }
+                try { foreach (var id in deletedIds) _recentlyMovedAwayIds.TryRemove(id, out byte _); }
                 catch { }
             });
         }

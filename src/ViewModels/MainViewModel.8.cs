@@ -217,7 +217,7 @@ namespace ElneRo.ViewModels
             // yields a null GroupId, which differs from any non-null value, so its room or folder
             // is closed.
             bool IsOutsideSelectedGroup(string? projectId)
-                => value != null && Projects.FirstOrDefault(p => p.Id == projectId)?.GroupId != value;
+                => value != null && Projects.FirstOrDefault(p => p.Id == projectId)?.ProjectGroupId != value;
         }
 
         partial void OnIsTrashModeChanged(bool value)

@@ -362,7 +362,7 @@ namespace ElneRo.ViewModels
                 HandleRemoteDelete(rowId);
                 // The id stays marked for 30 seconds, so fetches already in flight can't add the
                 // deleted row back.
-                _ = Task.Delay(30_000).ContinueWith(_ => _recentlyMovedAwayIds.TryRemove(rowId, out _));
+                _ = Task.Delay(30_000).ContinueWith(_ => _recentlyMovedAwayIds.TryRemove(rowId, out byte _));
             }
             DeleteR2IfAttachment(content);
         }
@@ -535,7 +535,7 @@ namespace ElneRo.ViewModels
             room.UncheckedCount = MemoMessages.Count(x => !x.Checked && x.Content != "--");
             // True when no open memo is left.
             room.LastMemoChecked = next is null;
-            InvalidateGlobalSearch(purgeLoaded: true);
+            InvalidateGlobalSearch(invalidateChatCache: true);
         }
 
         public Task MoveSelectedMemosAsync(string targetRoomId)

@@ -294,7 +294,7 @@ namespace ElneRo.ViewModels
         private readonly List<Supabase.Realtime.Interfaces.IRealtimeChannel> _realtimeChannels = [];
 
         // 그룹별 마지막 뷰 상태
-        private readonly Dictionary<string, (string, string)> _groupLastView = new();
+        private readonly Dictionary<string, (string? FolderId, string? RoomId)> _groupLastView = new();
         // 그룹별 마지막 사용 시각
         private readonly Dictionary<string, DateTime> _groupLastUsed = new();
 
