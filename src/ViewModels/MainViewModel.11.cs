@@ -29,9 +29,9 @@ public partial class MainViewModel : ObservableObject, IRoomVm
     /// early return, reported through a dialog or placeholder flags. A non-null insertAfter holds
     /// the server insert until that task finishes, so sends can be chained in order.
     /// </summary>
-    private async Task RunOneTempSendAsync(
-        ThreadRoom room, Task? insertAfter,
-        string? filePath, string fileName, string fileMime, string text, string tagIds, string? parentId, byte[] key)
+    private async Task SendOneMessageAsync(
+        string text, byte[] key, ThreadRoom room,
+        string? filePath = null, string? fileName = null, string? fileMime = null, string? tagIds = null, string? parentId = null, Task? insertAfter = null)
     {
         bool hasAttachment = !string.IsNullOrEmpty(filePath);
 

@@ -373,6 +373,16 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         HasUpdate = true;
     }
 
+    // 시작 직후 한 번, 이후 한 시간마다 업데이트 확인
+    private async Task PollForUpdatesAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            try { await CheckForUpdateAsync(); } catch { }
+            try { await Task.Delay(TimeSpan.FromHours(1), ct); } catch (OperationCanceledException) { return; }
+        }
+    }
+
     [RelayCommand] private void OpenUpdatePopup() => ShowUpdatePopup = true;
     [RelayCommand] private void CloseUpdatePopup() => ShowUpdatePopup = false;
 

@@ -485,6 +485,33 @@ public partial class MainViewModel : ObservableObject, IRoomVm
     // 서버 목록을 현재 표시 목록에 반영 — 다른 방으로 옮겨진 메모는 제외
     private void ReconcileMemos(List<MemoMessage> fresh) => RoomVmHelpers.ReconcileInto(MemoMessages, fresh, id => _recentlyMovedAwayIds.ContainsKey(id));
 
+    // 표시 목록을 서버 첫 페이지로 교체
+    private void SetMemos(List<MemoMessage> fresh)
+    {
+        MemoMessages.Clear();
+        foreach (var m in FilterTombstoned(fresh)) MemoMessages.Add(m);
+        RebuildDisplayList();
+        UpdatePinnedMessage();
+    }
+
+    // 증분 동기화 — 바뀐 행은 새 값으로, 지워지거나 옮겨진 행은 빼서 표시 목록과 방 캐시에 반영
+    private void SyncRoomDelta(string roomId, List<MemoMessage> rows, HashSet<string> removed)
+    {
+        var merged = RoomVmHelpers.OrderForDisplay(RoomVmHelpers.ApplyDelta(MemoMessages, rows, removed)).ToList();
+        ReconcileMemos(merged);
+        _memoCache[roomId] = [.. MemoMessages];
+        RebuildDisplayList();
+    }
+
+    // 이전 페이지를 표시 목록에 합친다 — 이미 있는 메모는 그대로 둔다
+    private void MergeNewMemos(List<MemoMessage> older)
+    {
+        OnBeforePrependOlder?.Invoke();
+        foreach (var m in FilterTombstoned(older))
+            if (!MemoMessages.Any(x => x.Id == m.Id)) MemoMessages.Add(m);
+        OnAfterPrependOlder?.Invoke();
+    }
+
     // 이전(더 오래된) 메모를 현재 로드된 것보다 50개씩 추가 로드 (기존 항목은 보존)
     public async Task LoadOlderMessagesAsync()
     {

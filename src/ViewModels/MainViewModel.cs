@@ -137,6 +137,8 @@ namespace ElneRo.ViewModels
         // 앱 최상위 전역 검색
         public GlobalSearchViewModel GlobalSearch { get; private set; }
         public bool IsPopup => false;
+        // 첨부 이미지를 저장하는 폴더 — 사용자의 다운로드 폴더
+        public string AttachmentDownloadDir => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         public bool IsTopMost { get => false; set { } }
 
         // 긴급 업데이트 배너 표시 여부

@@ -15,6 +15,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using ElneRo.Models;
 using ElneRo.ViewModels;
 
 namespace ElneRo.Views;

@@ -411,14 +411,14 @@ namespace ElneRo.Views
                 menu.Items.Add(new Separator());
                 if (hasUnchecked)
                     menu.Items.Add(BuildMenuItemWithIcon("완료", MakeCompleteIcon(false),
-                        (_, _) => { foreach (var m in selectedMsgs.Where(m => !m.Checked)) Task.Run(() => Vm.ToggleCheckAsync(m)); }));
+                        (_, _) => { foreach (var m in selectedMsgs.Where(m => !m.Checked)) _ = Vm.ToggleCheckCommand.ExecuteAsync(m.Id); }));
                 if (hasChecked)
                     menu.Items.Add(BuildMenuItemWithIcon("완료 취소", MakeCompleteIcon(true, 12),
-                        (_, _) => { foreach (var m in selectedMsgs.Where(m => m.Checked)) Task.Run(() => Vm.ToggleCheckAsync(m)); }));
+                        (_, _) => { foreach (var m in selectedMsgs.Where(m => m.Checked)) _ = Vm.ToggleCheckCommand.ExecuteAsync(m.Id); }));
                 // The selection is copied and selection mode is exited before the deletion runs on
                 // the thread pool.
                 menu.Items.Add(BuildMenuItem("삭제", "IconTrash2",
-                    (_, _) => { var c = selectedMsgs.ToList(); Vm.IsSelectionMode = false; Task.Run(() => Vm.DeleteMemosAsync(c)); },
+                    (_, _) => { var c = selectedMsgs.ToList(); Vm.IsSelectionMode = false; _ = Vm.BulkDeleteMemosAsync(c.Select(m => m.Id)); },
                     isDanger: true));
             }
             else
@@ -448,24 +448,24 @@ namespace ElneRo.Views
                 if (menu.Items.Count > 0) menu.Items.Add(new Separator());
                 menu.Items.Add(BuildMenuItemWithIcon(msg.Checked ? "완료 취소" : "완료",
                     MakeCompleteIcon(msg.Checked, msg.Checked ? 12 : 14),
-                    (_, _) => Task.Run(() => Vm.ToggleCheckAsync(msg))));
+                    (_, _) => _ = Vm.ToggleCheckCommand.ExecuteAsync(msg.Id)));
                 if (!msg.IsBlockContent)
                 {
                     // Pinning is offered only for non-block content; the label flips by comparing
                     // ids with the pinned message.
                     bool isPinned = Vm.PinnedMessage?.Id == msg.Id;
                     menu.Items.Add(BuildMenuItem(isPinned ? "고정 해제" : "상단고정", "IconPin",
-                        (_, _) => Task.Run(() => Vm.TogglePinAsync(msg))));
+                        (_, _) => _ = Vm.TogglePinCommand.ExecuteAsync(msg.Id)));
                 }
                 if (RoomVmHelpers.CanSplitMemo(msg))
                     menu.Items.Add(BuildMenuItem("줄별로 분리", "IconScissors",
-                        async (_, _) => { try { await Vm.SplitLinesAsync(msg); } catch { } }));
-                // Attachments get a tag action and other memos an edit action; both set
-                // EditingMemo, and a non-attachment timer block also opens the time picker.
+                        async (_, _) => { try { await Vm.SplitMemoByLinesAsync(msg.Id); } catch { } }));
+                // Attachments get a tag action and other memos an edit action; both open the
+                // inline editor, which shows the time fields for a timer block.
                 menu.Items.Add(BuildMenuItem(msg.IsAttachment ? "태그" : "수정", msg.IsAttachment ? "IconHash" : "IconPencil",
-                    (_, _) => { Vm.EditingMemo = msg; if (!msg.IsAttachment && msg.IsTimerBlock) Task.Run(Vm.OpenTimePickerAsync); }));
+                    (_, _) => StartInlineEdit(msg)));
                 menu.Items.Add(BuildMenuItem("삭제", "IconTrash2",
-                    (_, _) => Task.Run(() => Vm.DeleteMemoAsync(msg)), isDanger: true));
+                    (_, _) => _ = Vm.DeleteMemoCommand.ExecuteAsync(msg.Id), isDanger: true));
             }
 
             // The highlight is shown only on an unselected bubble and is cleared when the menu

@@ -479,7 +479,7 @@ namespace ElneRo.Views
 
             var app = (App)Application.Current;
             var account = PromptDialog.Show("PIN 설정 확인", "계정 비밀번호를 다시 입력하세요.",
-                isPassword: true);
+                usePassword: true);
             // A null result ends the flow before any server call.
             if (account is null) return;
 
@@ -538,7 +538,7 @@ namespace ElneRo.Views
         {
             // Clearing asks for the password before the app instance is even looked up.
             var account = PromptDialog.Show("PIN 삭제", "계정 비밀번호를 입력하세요.",
-                isPassword: true);
+                usePassword: true);
             if (account is null) return;
 
             var app = (App)Application.Current;

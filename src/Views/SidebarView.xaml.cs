@@ -583,7 +583,7 @@ namespace ElneRo.Views
         {
             if (sender is not MenuItem { Tag: ElneRo.Models.Project p }) return;
             // Deletion runs only after the dialog is confirmed.
-            if (!ConfirmDialog.Show("프로젝트 삭제", $"'{p.Name}' 프로젝트를 삭제하시겠습니까?", "삭제", "IconTrash2", destructive: true)) return;
+            if (!ConfirmDialog.Show("프로젝트 삭제", $"'{p.Name}' 프로젝트를 삭제하시겠습니까?", "삭제", "IconTrash2", danger: true)) return;
             await Vm.DeleteProjectCommand.ExecuteAsync(p.Id);
             RefreshProjectVisuals();
         }
@@ -613,7 +613,7 @@ namespace ElneRo.Views
         private async void DeleteFolder_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (sender is not MenuItem { Tag: ElneRo.Models.Folder f }) return;
-            if (!ConfirmDialog.Show("폴더 삭제", $"'{f.Name}' 폴더를 삭제하시겠습니까?", "삭제", "IconTrash2", destructive: true)) return;
+            if (!ConfirmDialog.Show("폴더 삭제", $"'{f.Name}' 폴더를 삭제하시겠습니까?", "삭제", "IconTrash2", danger: true)) return;
             await Vm.DeleteFolderCommand.ExecuteAsync(f.Id);
             RefreshProjectVisuals();
         }
