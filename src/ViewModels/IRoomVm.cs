@@ -36,6 +36,7 @@ public interface IRoomVm : System.ComponentModel.INotifyPropertyChanged
 
     System.Threading.Tasks.Task LoadOlderMessagesAsync();
     System.Threading.Tasks.Task SendPlainMessageAsync(string text, bool useDraftTags = false);
+    System.Threading.Tasks.Task AddReplyAsync(string parentId, string text);
     System.Threading.Tasks.Task SendDroppedFilesAsync(IList<PendingFileEntry> files);
     System.Threading.Tasks.Task UpdateMemoTagsAsync(string id, string? tagIds);
     System.Threading.Tasks.Task BulkDeleteMemosAsync(IEnumerable<string> ids);

@@ -8,7 +8,6 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElneRo.Cloud;
 using ElneRo.Models;
 using ElneRo.Services;
 using Application = System.Windows.Application;

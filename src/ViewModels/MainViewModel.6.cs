@@ -19,7 +19,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ElneRo.Models;
 using ElneRo.Services;
-using ElneRo.Windows;
 using Newtonsoft.Json;
 
 namespace ElneRo.ViewModels;

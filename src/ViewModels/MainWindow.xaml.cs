@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ElneRo.Behaviors;
-using ElneRo.Drivers;
 using ElneRo.Models;
 using ElneRo.Services;
 using ElneRo.Views;

@@ -25,6 +25,7 @@ namespace ElneRo.Views
         {
             // ToList takes a fixed snapshot here, so the list passed on is not affected by later
             // changes to selectedMsgs. Selected messages that are not checked are skipped.
+            var selectedMsgs = Vm.MemoMessages.Where(m => m.IsSelected).ToList();
             var checkedMsgs = selectedMsgs.Where(m => m.Checked).ToList();
             Vm.IsSelectionMode = false;
             // Passing false unchecks every message in the snapshot.
@@ -34,6 +35,7 @@ namespace ElneRo.Views
         private async void Delete_Click(object sender, RoutedEventArgs e)
         {
             // An empty selection returns before any dialog is shown.
+            var selectedMsgs = Vm.MemoMessages.Where(m => m.IsSelected).ToList();
             if (selectedMsgs.Count == 0) return;
             // Only an explicit true result proceeds; a false or null result from the dialog
             // cancels without leaving selection mode.

@@ -171,7 +171,7 @@ namespace ElneRo.Views
             _scrollBottomPending = true;
             // The scroll is queued at Background priority, so layout for newly added items runs
             // before the bottom offset is read.
-            _ = Dispatcher.BeginInvoke(new Action(ScrollMemoScrollToBottom), DispatcherPriority.Background);
+            _ = Dispatcher.BeginInvoke(new Action(ScrollMemoToBottom), DispatcherPriority.Background);
         }
 
         /// <summary>편집 패널이 커지는 등 ScrollViewer Viewport가 줄어들 때 — 먼저 CollapsedAbove 우측 정렬을 잡은 뒤 스크롤(같은 프레임 기대).</summary>

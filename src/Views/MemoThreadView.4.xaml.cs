@@ -25,7 +25,6 @@ using ElneRo.Helpers;
 using ElneRo.Models;
 using ElneRo.Services;
 using ElneRo.ViewModels;
-using ElneRo.Views.Windows;
 using Microsoft.Win32;
 using Color = System.Windows.Media.Color;
 using Path = System.Windows.Shapes.Path;
@@ -526,7 +525,7 @@ public partial class MemoThreadView : UserControl
     {
         // The box is only reset and focused when it becomes visible inside a bubble that is being
         // edited.
-        if ((bool)e.NewValue && sender is TextBox tb && IsInEditingBubble(tb))
+        if ((bool)e.NewValue && sender is TextBox tb && IsInsideEditingBubble(tb))
         {
             tb.Clear();
             tb.Focus();

@@ -310,7 +310,7 @@ public partial class MemoThreadView
         {
             // Other active modes are switched off first, so only the sheet panel replaces the
             // input box.
-            if (_codeMode)  SetCodeMode(false,   moveFocusToInput: true);
+            if (_codeMode)  SetCodeMode(false, applyToVm: true);
             if (_todoMode)  SetTodoMode(false);
             if (_timerMode) SetTimerMode(false);
             InputBox.Visibility          = Visibility.Collapsed;
@@ -349,7 +349,7 @@ public partial class MemoThreadView
         var hlCol      = SheetInput.HighlightCol;
         SetSheetMode(false);
         SheetInput.LoadRows();
-        if (_codeMode) SetCodeMode(false, moveFocusToInput: true);
+        if (_codeMode) SetCodeMode(false, applyToVm: true);
         // The plain-text draft is cleared so it does not linger behind the dialog.
         Vm.NewMemoText = "";
 
@@ -366,7 +366,7 @@ public partial class MemoThreadView
     {
         // The return value tells the caller whether this call closed a mode.
         if (!_codeMode) return false;
-        SetCodeMode(false, moveFocusToInput: true);
+        SetCodeMode(false, applyToVm: true);
         InputBox.Focus();
         return true;
     }
@@ -446,7 +446,7 @@ public partial class MemoThreadView
         _todoMode = on;
         if (on)
         {
-            if (_codeMode)  SetCodeMode(false,   moveFocusToInput: true);
+            if (_codeMode)  SetCodeMode(false, applyToVm: true);
             if (_sheetMode) SetSheetMode(false);
             if (_timerMode) SetTimerMode(false);
             InputBox.Visibility           = Visibility.Collapsed;
@@ -500,7 +500,7 @@ public partial class MemoThreadView
         _timerMode = on;
         if (on)
         {
-            if (_codeMode)  SetCodeMode(false, moveFocusToInput: true);
+            if (_codeMode)  SetCodeMode(false, applyToVm: true);
             if (_sheetMode) SetSheetMode(false);
             if (_todoMode)  SetTodoMode(false);
             InputBox.Visibility          = Visibility.Collapsed;

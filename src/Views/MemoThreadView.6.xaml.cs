@@ -299,7 +299,7 @@ namespace ElneRo.Views
         private void InlineTimerBox_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if ((bool)e.NewValue && sender is TextBox tb &&
-                IsInEditingBubble(tb)) // ItemsControl 가상화 재활용 인스턴스는 포커스 도둑질 금지
+                IsInsideEditingBubble(tb)) // ItemsControl 가상화 재활용 인스턴스는 포커스 도둑질 금지
                 Dispatcher.BeginInvoke(() => { var f = GetTimerFields(tb); var first = f.Count > 1 ? f[1] : tb; first.Focus(); first.SelectAll(); }, DispatcherPriority.Background);
         }
 

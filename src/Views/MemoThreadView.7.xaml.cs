@@ -149,7 +149,7 @@ public partial class MemoThreadView : UserControl
             // behind a dropdown.
             if (allEditing != null && allEditing.IsAttachment)
             {
-                CancelAnyEdit(save: true);
+                CancelAnyEdit();
                 e.Handled = true;
                 return;
             }
@@ -165,14 +165,14 @@ public partial class MemoThreadView : UserControl
             // Escape: close edit mode
             if (allEditing != null)
             {
-                CancelAnyEdit(save: true);
+                CancelAnyEdit();
                 e.Handled = true;
                 return;
             }
 
             if (_codeMode)
             {
-                SetCodeMode(false, focusInputBox: true);
+                SetCodeMode(false, applyToVm: true);
                 InputBox.Focus();
                 e.Handled = true;
                 return;
@@ -317,7 +317,7 @@ public partial class MemoThreadView : UserControl
                 // For attachments, a click inside the bubble keeps the edit and a click outside
                 // ends it; either way the dropdown and bubble checks below do not apply.
                 if (!IsInsideEditingBubble(src))
-                    CancelAnyEdit(save: true);
+                    CancelAnyEdit();
                 return;
             }
 
@@ -333,7 +333,7 @@ public partial class MemoThreadView : UserControl
                 return;
         }
         // 5) 그 밖의 외부 영역 클릭 -> 편집모드 취소
-        CancelAnyEdit(save: true);
+        CancelAnyEdit();
     }
 
     /// <summary>
@@ -393,7 +393,7 @@ public partial class MemoThreadView : UserControl
                 CloseHashTagDropdown();
             return;
         }
-        if (IsInEditingBubble(tb))
+        if (IsInsideEditingBubble(tb))
         {
             tb.Focus();
             // The caret is set one character before the end. Example: Text "abc\n" gives caret 3,
@@ -438,7 +438,7 @@ public partial class MemoThreadView : UserControl
         // When the box shows, the document is rebuilt as highlighted paragraphs. The suppress flag
         // keeps TextChanged from firing during the rebuild, which would restart the timer and
         // overwrite EditContent with a half-built text.
-        if ((bool)e.NewValue && IsInEditingBubble(rich))
+        if ((bool)e.NewValue && IsInsideEditingBubble(rich))
         {
             _editingCodeRich = rich;
             // Load the highlighted content, then focus with the caret at the end

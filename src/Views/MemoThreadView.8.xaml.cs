@@ -8,6 +8,7 @@
  * selection anchor id links plain clicks to later shift-clicks. When several bubbles are selected,
  * the others slide toward the dragged row and fade, and RestoreGatheredBubbles brings them back.
  */
+using ElneRo.Helpers;
 using ElneRo.Models;
 using ElneRo.Services;
 using ElneRo.ViewModels;

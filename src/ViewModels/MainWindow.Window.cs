@@ -1,0 +1,137 @@
+/*
+ * The main window: the sidebar, the open room's memo thread and the global search panel over a
+ * MainViewModel. It keeps a tray icon, shows reminder cards, saves and restores its geometry with
+ * the session, takes the login window's place when sign-in ends, and comes to the front when a
+ * second copy of the app broadcasts App.ShowMeMsg. Closing it ends the app, except on logout.
+ */
+using System;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using ElneRo.Models;
+using ElneRo.ViewModels;
+using ElneRo.Views;
+using WinForms = System.Windows.Forms;
+
+namespace ElneRo;
+
+public partial class MainWindow : Window
+{
+    private readonly WinForms.NotifyIcon _tray = new() { Text = "ElneRo", Visible = true };
+    private bool _closingForLogout;
+
+    public MainViewModel Vm { get; }
+
+    public MainWindow(MainViewModel vm)
+    {
+        InitializeComponent();
+        Vm = vm;
+        DataContext = vm;
+        _tray.DoubleClick += (_, _) => BringToFront();
+        _tray.ContextMenuStrip = new WinForms.ContextMenuStrip();
+        _tray.ContextMenuStrip.Items.Add("열기", null, (_, _) => BringToFront());
+        _tray.ContextMenuStrip.Items.Add("종료", null, (_, _) => RequestExit());
+        SourceInitialized += (_, _) => HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(WndProc);
+        PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key == Key.K && Keyboard.Modifiers == ModifierKeys.Control) { ToggleGlobalSearch(); e.Handled = true; }
+            else if (GlobalSearchPanel.IsVisible && GlobalSearchPanel.HandleKey(e)) e.Handled = true;
+        };
+        Closed += (_, _) =>
+        {
+            _tray.Dispose();
+            if (!_closingForLogout) Application.Current.Shutdown();
+        };
+    }
+
+    private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        if ((uint)msg == App.ShowMeMsg) { BringToFront(); handled = true; }
+        return IntPtr.Zero;
+    }
+
+    private void BringToFront()
+    {
+        Show();
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Activate();
+    }
+
+    public void ToggleGlobalSearch()
+    {
+        if (GlobalSearchPanel.IsVisible) GlobalSearchPanel.Close();
+        else GlobalSearchPanel.Open();
+    }
+
+    public void ShowNotification(string project, string title, string content,
+        string? projectIcon = null, string? projectColor = null, DateTime? startAt = null)
+    {
+        var card = new NotificationPopup(project, title, content, projectIcon, projectColor, startAt)
+        {
+            OpenRequested = BringToFront,
+        };
+        card.Show();
+    }
+
+    public void UpdateTrayIcon(System.Drawing.Icon icon) => _tray.Icon = icon;
+
+    public void RequestExit()
+    {
+        _closingForLogout = false;
+        Close();
+    }
+
+    /// <summary>Closes the window for a logout; the login window that replaced it keeps the app running.</summary>
+    public void CloseForLogout()
+    {
+        _closingForLogout = true;
+        Close();
+    }
+
+    public void ApplyGeometry(SessionState s)
+    {
+        if (s.Width <= 0 || s.Height <= 0) return;
+        WindowStartupLocation = WindowStartupLocation.Manual;
+        Left = s.Left;
+        Top = s.Top;
+        Width = s.Width;
+        Height = s.Height;
+        if (s.IsMaximized) WindowState = WindowState.Maximized;
+    }
+
+    public void CaptureGeometry(SessionState s)
+    {
+        var r = WindowState == WindowState.Normal ? new Rect(Left, Top, Width, Height) : RestoreBounds;
+        (s.Left, s.Top, s.Width, s.Height) = (r.Left, r.Top, r.Width, r.Height);
+        s.IsMaximized = WindowState == WindowState.Maximized;
+    }
+
+    /// <summary>Opens where the frozen login window stood and closes it; afterShown runs once this window is up.</summary>
+    public void ShowInPlaceOf(Window from, HandOffSnapshot snapshot, Action? afterShown = null)
+    {
+        if (WindowStartupLocation != WindowStartupLocation.Manual)
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            Left = snapshot.Bounds.Left + (snapshot.Bounds.Width - Width) / 2;
+            Top = Math.Max(0, snapshot.Bounds.Top + (snapshot.Bounds.Height - Height) / 2);
+        }
+        Show();
+        if (from is AuthWindow auth) auth.HandedOff = true;
+        from.Hide();
+        from.Close();
+        afterShown?.Invoke();
+    }
+
+    public void RevealFromLogin()
+    {
+        Opacity = 1;
+        BringToFront();
+    }
+
+    public void PlayEntranceAnimation() =>
+        RootGrid.BeginAnimation(OpacityProperty, new DoubleAnimation(0.6, 1, TimeSpan.FromMilliseconds(200)));
+
+    public static void ShowProjectGroupError(string message, Exception ex) =>
+        ConfirmDialog.Alert("오류", $"{message}\n{ex.Message}", "확인", "IconTriangleAlert");
+}
