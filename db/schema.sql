@@ -94,6 +94,16 @@ CREATE TABLE IF NOT EXISTS deleted_memos (
     deleted_at timestamptz NOT NULL DEFAULT now()
 );
 
+-- Every deleted memo leaves a tombstone, which the clients' incremental syncs read.
+CREATE OR REPLACE FUNCTION memo_tombstone() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    INSERT INTO deleted_memos (id, user_id) VALUES (OLD.id, OLD.user_id)
+    ON CONFLICT (id) DO UPDATE SET deleted_at = now();
+    RETURN OLD;
+END $$;
+CREATE OR REPLACE TRIGGER memo_messages_tombstone AFTER DELETE ON memo_messages
+    FOR EACH ROW EXECUTE FUNCTION memo_tombstone();
+
 CREATE TABLE IF NOT EXISTS user_settings (
     user_id text PRIMARY KEY,
     brain_settings jsonb NOT NULL DEFAULT '{}'::jsonb

@@ -106,6 +106,23 @@ public class BackendTests
     }
 
     [Fact]
+    public async Task SearchCacheSyncBringsInNewMemosAndDropsDeletedOnes()
+    {
+        var svc = await SignedInAsync();
+        var room = await RoomAsync(svc);
+        var cache = new LocalSearchCache(Path.Combine(Path.GetTempPath(), "elnero-sync-" + Guid.NewGuid().ToString("N") + ".db"));
+        var sync = new SearchCacheSyncService(svc, cache);
+        var kept = await svc.AddMemoAsync(room, "kept");
+        var gone = await svc.AddMemoAsync(room, "gone");
+        await sync.SyncAsync();
+        Assert.Equal(new[] { "gone", "kept" }, cache.All(svc.UserId!).Select(m => m.Content).Order());
+
+        await svc.DeleteMemoAsync(gone.Id);
+        await sync.SyncAsync();
+        Assert.Equal(kept.Id, Assert.Single(cache.All(svc.UserId!)).Id);
+    }
+
+    [Fact]
     public async Task MemoChangesReachTheRoomsSubscription()
     {
         var svc = await SignedInAsync();
