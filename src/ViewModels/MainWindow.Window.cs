@@ -1,8 +1,10 @@
 /*
- * The main window: the sidebar, the open room's memo thread and the global search panel over a
+ * The main window: a rail (quick notes, search, trash, update, lock, settings), the sidebar, the
+ * open room's memo thread or the trash, the global search panel and the settings page over a
  * MainViewModel. It keeps a tray icon, shows reminder cards, saves and restores its geometry with
  * the session, takes the login window's place when sign-in ends, and comes to the front when a
- * second copy of the app broadcasts App.ShowMeMsg. Closing it ends the app, except on logout.
+ * second copy of the app broadcasts App.ShowMeMsg. Its X button sends it to the tray while the
+ * close-to-tray setting is on; otherwise closing it ends the app, except on logout.
  */
 using System;
 using System.Windows;
@@ -20,6 +22,7 @@ public partial class MainWindow : Window
 {
     private readonly WinForms.NotifyIcon _tray = new() { Text = "ElneRo", Visible = true };
     private bool _closingForLogout;
+    private bool _exiting;
 
     public MainViewModel Vm { get; }
 
@@ -37,6 +40,30 @@ public partial class MainWindow : Window
         {
             if (e.Key == Key.K && Keyboard.Modifiers == ModifierKeys.Control) { ToggleGlobalSearch(); e.Handled = true; }
             else if (GlobalSearchPanel.IsVisible && GlobalSearchPanel.HandleKey(e)) e.Handled = true;
+        };
+        vm.CloseAllPanelsCallback = () =>
+        {
+            GlobalSearchPanel.Close();
+            SettingsOverlay.Visibility = Visibility.Collapsed;
+            vm.IsTrashMode = false;
+        };
+        SettingsPanel.CloseRequested += (_, _) => SettingsOverlay.Visibility = Visibility.Collapsed;
+        SettingsPanel.LockRequested = () =>
+        {
+            SettingsOverlay.Visibility = Visibility.Collapsed;
+            ((App)Application.Current).LockScreen();
+        };
+        SettingsPanel.LogoutRequested = async () =>
+        {
+            SettingsOverlay.Visibility = Visibility.Collapsed;
+            await Vm.LogoutAsync();
+            ((App)Application.Current).ShowAuth(replacing: this);
+        };
+        Closing += (_, e) =>
+        {
+            if (_exiting || _closingForLogout || !Services.SettingsService.LoadCloseToTray()) return;
+            e.Cancel = true;
+            Hide();
         };
         Closed += (_, _) =>
         {
@@ -58,6 +85,10 @@ public partial class MainWindow : Window
         Activate();
     }
 
+    private void Search_Click(object sender, RoutedEventArgs e) => ToggleGlobalSearch();
+    private void Lock_Click(object sender, RoutedEventArgs e) => ((App)Application.Current).LockScreen();
+    private void Settings_Click(object sender, RoutedEventArgs e) => SettingsOverlay.Visibility = Visibility.Visible;
+
     public void ToggleGlobalSearch()
     {
         if (GlobalSearchPanel.IsVisible) GlobalSearchPanel.Close();
@@ -71,6 +102,13 @@ public partial class MainWindow : Window
         {
             OpenRequested = BringToFront,
         };
+        // Snooze shows the same card again five minutes later.
+        card.SnoozeRequested = () =>
+        {
+            var later = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
+            later.Tick += (_, _) => { later.Stop(); ShowNotification(project, title, content, projectIcon, projectColor, startAt); };
+            later.Start();
+        };
         card.Show();
     }
 
@@ -78,7 +116,7 @@ public partial class MainWindow : Window
 
     public void RequestExit()
     {
-        _closingForLogout = false;
+        _exiting = true;
         Close();
     }
 
