@@ -10,7 +10,11 @@ using System.Linq;
 
 namespace ElneRo.Services;
 
-public record UpdateNoteRelease(string Version, IReadOnlyList<string> Notes, bool IsCurrent);
+public record UpdateNoteRelease(string Version, IReadOnlyList<string> Notes, bool IsCurrent)
+{
+    // The notes as a markdown list, which the settings page's changelog renders.
+    public string Rendered => string.Join("\n", Notes.Select(n => "- " + n));
+}
 
 public static class UpdateNotes
 {
