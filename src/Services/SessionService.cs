@@ -1,6 +1,7 @@
 /*
  * Keeps the last session (window geometry, rail and view options) of the signed-in user in a JSON
- * file in the per-user data folder, read back at the next start.
+ * file in the per-user data folder, read back at the next start. The file is apart from the
+ * sign-in session that SupabaseSessionHandler keeps in the same folder.
  */
 using System;
 using System.IO;
@@ -12,7 +13,7 @@ namespace ElneRo.Services;
 public static class SessionService
 {
     static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Tellator", "session.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Tellator", "window_session.json");
 
     public static SessionState? Load()
     {
