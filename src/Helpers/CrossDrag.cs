@@ -21,7 +21,8 @@ public static class CrossDrag
 
     private static FrameworkElement? _highlighted;
 
-    private static Point? ScreenCursor() => GetCursorPos(out var p) ? new Point(p.X, p.Y) : null;
+    /// <summary>The cursor in screen pixels, or null when the system cannot tell.</summary>
+    public static Point? ScreenCursor() => GetCursorPos(out var p) ? new Point(p.X, p.Y) : null;
 
     /// <summary>The cursor in the element's coordinates, or null when it has no place on screen.</summary>
     public static Point? CursorPointIn(FrameworkElement el)

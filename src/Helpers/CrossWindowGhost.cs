@@ -4,7 +4,6 @@
  * selected bubbles travel together.
  */
 using System;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -14,9 +13,6 @@ namespace DragHelper;
 
 public sealed class CrossWindowGhost : IDisposable
 {
-    [StructLayout(LayoutKind.Sequential)] private struct POINT { public int X, Y; }
-    [DllImport("user32.dll")] private static extern bool GetCursorPos(out POINT p);
-
     private Window? _window;
     private readonly Point _grab;
 
@@ -63,7 +59,7 @@ public sealed class CrossWindowGhost : IDisposable
 
     public void MoveToMouse()
     {
-        if (_window == null || !GetCursorPos(out var p)) return;
+        if (_window == null || ElneRo.Helpers.CrossDrag.ScreenCursor() is not { } p) return;
         var dpi = VisualTreeHelper.GetDpi(_window);
         _window.Left = p.X / dpi.DpiScaleX - _grab.X;
         _window.Top = p.Y / dpi.DpiScaleY - _grab.Y;
