@@ -174,3 +174,21 @@ LANGUAGE sql STABLE AS $$
         LEFT JOIN memo_messages m ON m.user_id = a.id
         GROUP BY a.id, p.name) u
 $$;
+
+-- Every account has its user_settings row from sign-up on; the app only PATCHes it.
+CREATE OR REPLACE FUNCTION user_settings_row() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    INSERT INTO user_settings (user_id) VALUES (NEW.id) ON CONFLICT (user_id) DO NOTHING;
+    RETURN NEW;
+END $$;
+CREATE OR REPLACE TRIGGER auth_users_settings AFTER INSERT ON auth_users
+    FOR EACH ROW EXECUTE FUNCTION user_settings_row();
+
+-- Every update of a memo moves its updated_at, which the incremental syncs read.
+CREATE OR REPLACE FUNCTION touch_updated_at() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    NEW.updated_at = now();
+    RETURN NEW;
+END $$;
+CREATE OR REPLACE TRIGGER memo_messages_touch BEFORE UPDATE ON memo_messages
+    FOR EACH ROW EXECUTE FUNCTION touch_updated_at();

@@ -123,6 +123,36 @@ public class BackendTests
     }
 
     [Fact]
+    public async Task SettingsMergedAfterSignUpLoadBack()
+    {
+        var svc = await SignedInAsync();
+        Assert.True(await svc.MergeBrainSettingsAsync(new() { ["theme"] = "dark" }));
+        Assert.True(await svc.MergeBrainSettingsAsync(new() { ["fontScale"] = 1.2 }));
+        var loaded = (await svc.LoadBrainSettingsAsync())!;
+        Assert.Equal("dark", (string?)loaded["theme"]);
+        Assert.Equal(1.2, (double?)loaded["fontScale"]);
+    }
+
+    [Fact]
+    public async Task MemoCheckedOrEditedAfterASyncReachesTheCacheOnTheNextSync()
+    {
+        var svc = await SignedInAsync();
+        var room = await RoomAsync(svc);
+        var cache = new LocalSearchCache(Path.Combine(Path.GetTempPath(), "elnero-sync-" + Guid.NewGuid().ToString("N") + ".db"));
+        var sync = new SearchCacheSyncService(svc, cache);
+        var memo = await svc.AddMemoAsync(room, "before");
+        await sync.SyncAsync();
+
+        await svc.SetMemoCheckedAsync(memo.Id, true);
+        await sync.SyncAsync();
+        Assert.True(Assert.Single(cache.All(svc.UserId!)).Checked);
+
+        await svc.UpdateMemoContentAsync(memo.Id, "after");
+        await sync.SyncAsync();
+        Assert.Equal("after", Assert.Single(cache.All(svc.UserId!)).Content);
+    }
+
+    [Fact]
     public async Task MemoChangesReachTheRoomsSubscription()
     {
         var svc = await SignedInAsync();
