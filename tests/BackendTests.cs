@@ -93,6 +93,15 @@ public class BackendTests
     }
 
     [Fact]
+    public async Task AProjectStoredUnderTheSidebarsSeparatorMarkerLoadsAsASeparator()
+    {
+        var svc = await SignedInAsync();
+        await svc.AddProjectAsync("__tellator_separator__"[..20]);
+        await svc.AddProjectAsync("Plain");
+        Assert.Equal(new[] { true, false }, (await svc.LoadProjectsAsync()).Select(p => p.IsSeparator));
+    }
+
+    [Fact]
     public async Task MemosRoundTripAndStorageBytesCountTheirAttachments()
     {
         var svc = await SignedInAsync();
