@@ -320,6 +320,10 @@ namespace ElneRo
                 return;
             }
 
+            // Keys, clicks and the wheel in any of the app's windows push back the idle lock.
+            foreach (var input in new RoutedEvent[] { UIElement.PreviewKeyDownEvent, UIElement.PreviewMouseDownEvent, UIElement.PreviewMouseWheelEvent })
+                EventManager.RegisterClassHandler(typeof(Window), input, new RoutedEventHandler((_, _) => ResetAutoLockTimer()), true);
+
             // Marks every dispatcher exception handled so the app keeps running, and logs it
             // before anything else. Render-thread failures matched by IsTransientRenderFailure are
             // logged only. Otherwise one dialog is shown at a time, and a message identical to the
@@ -928,6 +932,19 @@ namespace ElneRo
                 });
             };
         }
+        /// <summary>The window and tray icon of a theme.</summary>
+        internal static Uri ThemeIconUri(string theme)
+        {
+            var icoFile = theme switch
+            {
+                "dark" or "midnight" => "app-dark.ico",
+                "soft" or "softpink" => "app-soft.ico",
+                _                    => "app-minimal.ico",
+            };
+            // Pack URI into the app's embedded resources; the six themes share three icon files.
+            return new Uri($"pack://application:,,,/Resources/Logos/{icoFile}", UriKind.Absolute);
+        }
+
         /// <summary>
         /// Replaces the colour, brush and size resources views use by key, from one of six
         /// palettes. Names IsKnownTheme rejects become minimal. dark and midnight set isDark, soft
@@ -1424,14 +1441,7 @@ namespace ElneRo
             r["CodePunctuationBrush"] = new SolidColorBrush(codePunctuation);
 
             // 창·트레이 아이콘: 테마별 로고
-            var icoFile = theme switch
-            {
-                "dark" or "midnight" => "app-dark.ico",
-                "soft" or "softpink" => "app-soft.ico",
-                _                    => "app-minimal.ico",
-            };
-            // Pack URI into the app's embedded resources; the six themes share three icon files.
-            var icoUri = new Uri($"pack://application:,,,/Resources/Logos/{icoFile}", UriKind.Absolute);
+            var icoUri = ThemeIconUri(theme);
             try
             {
                 // When no stream comes back, no icon changes, and any exception is swallowed so an

@@ -77,6 +77,22 @@ public class BackendTests
     }
 
     [Fact]
+    public async Task ASavedSessionIsRefreshedAtStartAndOneTheServerRefusesIsDropped()
+    {
+        var user = (await SignedInAsync()).UserId;
+        var restored = await ServiceAsync();
+        Assert.Equal(user, restored.UserId);
+
+        var handler = new SupabaseSessionHandler();
+        handler.SaveSession(new Supabase.Gotrue.Session
+        {
+            AccessToken = "stale", RefreshToken = "stale", User = new Supabase.Gotrue.User { Id = user },
+        });
+        Assert.False((await ServiceAsync()).IsLoggedIn);
+        Assert.Null(handler.LoadSession());
+    }
+
+    [Fact]
     public async Task ProjectsRoundTripAndADeletedProjectMovesToTheTrashUntilRestored()
     {
         var svc = await SignedInAsync();

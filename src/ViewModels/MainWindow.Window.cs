@@ -31,6 +31,9 @@ public partial class MainWindow : Window
         InitializeComponent();
         Vm = vm;
         DataContext = vm;
+        // WinForms shows a tray icon only once it has one: the current theme's, which SetTheme replaces later.
+        if (Application.GetResourceStream(App.ThemeIconUri(App.CurrentTheme))?.Stream is { } ico)
+            _tray.Icon = new System.Drawing.Icon(ico);
         _tray.DoubleClick += (_, _) => BringToFront();
         _tray.ContextMenuStrip = new WinForms.ContextMenuStrip();
         _tray.ContextMenuStrip.Items.Add("열기", null, (_, _) => BringToFront());
@@ -56,6 +59,7 @@ public partial class MainWindow : Window
         SettingsPanel.LogoutRequested = async () =>
         {
             SettingsOverlay.Visibility = Visibility.Collapsed;
+            ((App)Application.Current).ApplyAutoLock(false, 0);
             await Vm.LogoutAsync();
             ((App)Application.Current).ShowAuth(replacing: this);
         };
@@ -87,7 +91,11 @@ public partial class MainWindow : Window
 
     private void Search_Click(object sender, RoutedEventArgs e) => ToggleGlobalSearch();
     private void Lock_Click(object sender, RoutedEventArgs e) => ((App)Application.Current).LockScreen();
-    private void Settings_Click(object sender, RoutedEventArgs e) => SettingsOverlay.Visibility = Visibility.Visible;
+    private void Settings_Click(object sender, RoutedEventArgs e)
+    {
+        SettingsPanel.LoadCurrentSettings();
+        SettingsOverlay.Visibility = Visibility.Visible;
+    }
 
     public void ToggleGlobalSearch()
     {

@@ -37,10 +37,12 @@ public class Client
         Realtime = new RealtimeClient(_url, key, () => Auth.CurrentSession?.AccessToken);
     }
 
-    /// <summary>Restores a saved session and, when asked, opens the change feed socket.</summary>
+    /// <summary>Restores a saved session (refreshed first with AutoRefreshToken) and, when asked, opens the change feed socket.</summary>
     public async Task InitializeAsync()
     {
         Auth.LoadSession();
+        if (_options.AutoRefreshToken)
+            await Auth.RefreshLoadedSessionAsync();
         if (_options.AutoConnectRealtime)
             await Realtime.ConnectAsync();
     }

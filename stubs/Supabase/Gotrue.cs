@@ -51,6 +51,21 @@ namespace Supabase.Gotrue
 
         internal void LoadSession() => CurrentSession = _persistence?.LoadSession();
 
+        /// <summary>
+        /// Swaps the loaded session for a fresh one. One the server refuses is dropped with its saved
+        /// copy; an unreachable server leaves it as it is.
+        /// </summary>
+        internal async Task RefreshLoadedSessionAsync()
+        {
+            if (CurrentSession is not { AccessToken: { } access, RefreshToken: { } refresh }) return;
+            try { await RefreshToken(access, refresh); }
+            catch (GotrueException e) when (e.StatusCode is >= 400 and < 500)
+            {
+                CurrentSession = null;
+                _persistence?.DestroySession();
+            }
+        }
+
         public Task<Session?> SignUp(string email, string password) =>
             Post("/signup", new JObject { ["email"] = email, ["password"] = password });
 
