@@ -30,6 +30,7 @@ public interface IRoomVm : System.ComponentModel.INotifyPropertyChanged
     CommunityToolkit.Mvvm.Input.IAsyncRelayCommand SendMemoCommand { get; }
     CommunityToolkit.Mvvm.Input.IAsyncRelayCommand<string> ToggleCheckCommand { get; }
     CommunityToolkit.Mvvm.Input.IAsyncRelayCommand<string> TogglePinCommand { get; }
+    CommunityToolkit.Mvvm.Input.IRelayCommand<string> PinMemoCommand { get; }
     CommunityToolkit.Mvvm.Input.IAsyncRelayCommand<string> DeleteMemoCommand { get; }
     CommunityToolkit.Mvvm.Input.IAsyncRelayCommand<(string id, string content)> EditMemoCommand { get; }
     CommunityToolkit.Mvvm.Input.IRelayCommand CloseThreadRoomCommand { get; }

@@ -335,6 +335,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
                     if (shownIds.Count > 0)
                     {
                         ReconcileMemos(fresh);
+                        RebuildDisplayList();
                     }
                     else
                     {
@@ -381,6 +382,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
                 if (revalidated.FullFresh != null)
                 {
                     ReconcileMemos(revalidated.FullFresh);
+                    RebuildDisplayList();
                     _memoCache[room.Id] = revalidated.FullFresh;
                 }
                 else

@@ -149,6 +149,8 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         // Without a key nothing can be decrypted, so the insert is ignored instead of showing
         // ciphertext.
         if (_keyStore.GetKey() is not { } b) return;
+        // 같은 방을 보고 있는 팝업 창 쪽에도 통지
+        ApplyInsertToOpenPopups(row);
         if (row.ThreadRoomId != SelectedThreadRoom?.Id) return;
         if (_recentlyMovedAwayIds.ContainsKey(row.Id)) return; // 옮겨진 메모 — 원본 행의 전송이 늦게 도착한 것
         string content;
@@ -181,11 +183,6 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             if (SelectedThreadRoom is not null)
                 RefreshRoomPreviewFromMemos(SelectedThreadRoom);
         });
-
-        // 같은 방을 보고 있는 팝업 창 쪽에도 통지
-        foreach (var vm in _popupWindows.Values.Select(w => w.DataContext as PopupRoomVm)
-                     .Where(vm => vm?.SelectedThreadRoom?.Id == row.ThreadRoomId))
-            vm!.ApplyRemoteInsert(row);
     }
 
     private void HandleRemoteUpdate(MemoMessageRow row)

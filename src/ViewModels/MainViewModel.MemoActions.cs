@@ -334,7 +334,7 @@ namespace ElneRo.ViewModels
         }
 
         // content 가 파일 첨부(JSON)면 R2 객체를 지운다(best-effort, fire-and-forget).
-        private static void DeleteR2IfAttachment(string? content)
+        internal static void DeleteR2IfAttachment(string? content)
         {
             var info = AttachmentInfo.TryParse(content);
             if (info is null) return;

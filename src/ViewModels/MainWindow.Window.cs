@@ -72,6 +72,7 @@ public partial class MainWindow : Window
         Closed += (_, _) =>
         {
             _tray.Dispose();
+            Vm.IsShuttingDown = !_closingForLogout;
             if (!_closingForLogout) Application.Current.Shutdown();
         };
     }

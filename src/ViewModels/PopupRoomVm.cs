@@ -199,18 +199,29 @@ public partial class PopupRoomVm : ObservableObject, IRoomVm
     }
 
     [RelayCommand]
-    private Task TogglePin(string id)
+    private void PinMemo(string id)
     {
         SettingsService.SavePinnedMessageId(RoomId, PinnedMessage?.Id == id ? null : id);
         Rebuild();
-        return Task.CompletedTask;
     }
 
+    /// <summary>Pins or unpins the room, as the main window does.</summary>
+    [RelayCommand]
+    private Task TogglePin(string id) => MainVm.TogglePinCommand.ExecuteAsync(id);
+
+    /// <summary>Deletes the memo and its uploaded file, as the main window does.</summary>
     [RelayCommand]
     private async Task DeleteMemo(string id)
     {
         if (MemoMessages.FirstOrDefault(m => m.Id == id) is not { } m) return;
-        await _supabase.DeleteMemoAsync(id);
+        await RemoveAsync(m);
+        MainViewModel.DeleteR2IfAttachment(m.Content);
+    }
+
+    /// <summary>Removes the row only; a moved or merged memo's content lives on elsewhere.</summary>
+    private async Task RemoveAsync(MemoMessage m)
+    {
+        await _supabase.DeleteMemoAsync(m.Id);
         MemoMessages.Remove(m);
         Rebuild();
     }
@@ -256,7 +267,7 @@ public partial class PopupRoomVm : ObservableObject, IRoomVm
             .Select(id => MemoMessages.FirstOrDefault(m => m.Id == id)).OfType<MemoMessage>().ToList();
         if (sources.Count == 0) return;
         await EditMemo((destId, MainViewModel.BuildMergedContent(dest.Content, sources.Select(s => s.Content))));
-        foreach (var s in sources) await DeleteMemo(s.Id);
+        foreach (var s in sources) await RemoveAsync(s);
     }
 
     public async Task SplitMemoByLinesAsync(string messageId)
@@ -273,7 +284,7 @@ public partial class PopupRoomVm : ObservableObject, IRoomVm
         foreach (var m in memoIds.Select(id => MemoMessages.FirstOrDefault(x => x.Id == id)).OfType<MemoMessage>().ToList())
         {
             await AddAsync(m.Content, targetRoomId, m.IsAttachment, 0, m.TagIds, null, m.Checked);
-            await DeleteMemo(m.Id);
+            await RemoveAsync(m);
         }
     }
 

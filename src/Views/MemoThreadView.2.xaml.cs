@@ -367,7 +367,7 @@ public partial class MemoThreadView : UserControl
             // callbacks and the shared list behaviours are set up for popup view models alone.
             if (vm.IsPopup)
             {
-                TopmostBtn.Visibility = Visibility.Visible;
+                TopmostBtn.Visibility = BackToMainBtn.Visibility = Visibility.Visible;
                 vm.PropertyChanged += PopupVm_PropertyChanged;
                 UpdateTopmostButton(vm.IsTopMost);
                 WirePrependCallbacks(vm);

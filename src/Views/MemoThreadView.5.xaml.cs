@@ -690,10 +690,7 @@ public partial class MemoThreadView
         else if (e.Key == Key.Enter && Keyboard.Modifiers == ModifierKeys.None)
         {
             e.Handled = true;
-            // Enter in the title moves to the first item row, creating one first if the list is
-            // empty.
-            if (_todoInputItems.Count == 0) _todoInputItems.Add(new TodoEditItem());
-            FocusTodoItemBox(TodoInputItemsList, 0);
+            FocusNextTodoRow((TextBox)sender, TodoInputItemsList, _todoInputItems);
         }
     }
 
@@ -745,18 +742,17 @@ public partial class MemoThreadView
 
     private async void InlineTodoBox_KeyDown(object sender, KeyEventArgs e)
     {
-        // The box's DataContext is the message being edited inline.
-        if (sender is not TextBox tb || tb.DataContext is not MemoMessage m) return;
+        // The edit area's DataContext is the message being edited inline; an item row's is its item.
+        if (sender is not TextBox tb || (FindTodoEditRoot(tb) as FrameworkElement)?.DataContext is not MemoMessage m) return;
         // Escape ends editing without saving anything.
         if (e.Key == Key.Escape) { m.IsEditing = false; e.Handled = true; InputBox.Focus(); }
         else if (IsTodoSaveKey(e)) { e.Handled = true; await SaveInlineTodoAsync(m); }
         else if (e.Key == Key.Enter && Keyboard.Modifiers == ModifierKeys.None)
         {
             e.Handled = true;
-            // The item list is searched only within this message's edit area, so Enter moves to
-            // that message's first item.
+            // The item list is searched only within this message's edit area.
             var il = FindDescendantItemsControl(FindTodoEditRoot(tb));
-            if (il is not null && il.Items.Count > 0) FocusTodoItemBox(il, 0);
+            if (il is not null) FocusNextTodoRow(tb, il, m.EditTodoItems);
         }
     }
 }

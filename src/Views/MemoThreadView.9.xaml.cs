@@ -382,7 +382,8 @@ namespace ElneRo.Views
             if (sender is not FrameworkElement fe || fe.DataContext is not MemoMessage msg) return;
             DropInputFocus();
 
-            var menu = new ContextMenu();
+            // The items read the memo from their DataContext (Copy_Click, CopyImage_Click, CopyBlock_Click).
+            var menu = new ContextMenu { DataContext = msg };
             ClearPreviousRightClickHighlight(msg);
 
             // Right-clicking an unselected bubble in selection mode replaces the selection with
@@ -428,19 +429,14 @@ namespace ElneRo.Views
                     var imgUrl = msg.Attachment.Url;
                     if (!string.IsNullOrEmpty(imgUrl))
                     {
-                        menu.Items.Add(BuildMenuItem("복사", "IconCopy", (_, _) =>
-                        {
-                            // The image is loaded from its URL for the clipboard; any exception is
-                            // caught and nothing is copied.
-                            try { var bmp = new BitmapImage(new Uri(imgUrl)); Clipboard.SetImage(bmp); } catch { }
-                        }));
+                        menu.Items.Add(BuildMenuItem("복사", "IconCopy", CopyImage_Click));
                         menu.Items.Add(BuildMenuItem("크게보기", "IconMaximize2",
                             (_, _) => MemoThreadViewHelpers.ShowImageViewer(imgUrl, Vm.AttachmentDownloadDir, Window.GetWindow(this))));
                     }
                 }
                 else if (msg.Attachment is null && !msg.IsTimerBlock)
                 {
-                    menu.Items.Add(BuildMenuItem("복사", "IconCopy", (_, _) => Clipboard.SetText(msg.Content)));
+                    menu.Items.Add(BuildMenuItem("복사", "IconCopy", msg.IsBlockContent ? CopyBlock_Click : Copy_Click));
                     menu.Items.Add(BuildMenuItem("크게보기", "IconMaximize2",
                         (_, _) => MemoThreadViewHelpers.ShowTextViewer(msg.Content, Window.GetWindow(this))));
                 }
@@ -455,7 +451,7 @@ namespace ElneRo.Views
                     // ids with the pinned message.
                     bool isPinned = Vm.PinnedMessage?.Id == msg.Id;
                     menu.Items.Add(BuildMenuItem(isPinned ? "고정 해제" : "상단고정", "IconPin",
-                        (_, _) => _ = Vm.TogglePinCommand.ExecuteAsync(msg.Id)));
+                        (_, _) => Vm.PinMemoCommand.Execute(msg.Id)));
                 }
                 if (RoomVmHelpers.CanSplitMemo(msg))
                     menu.Items.Add(BuildMenuItem("줄별로 분리", "IconScissors",

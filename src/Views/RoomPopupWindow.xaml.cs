@@ -1,8 +1,9 @@
 /*
  * A room opened in its own window: the memo thread view over a PopupRoomVm, titled with the room
- * and kept on top while the view model's IsTopMost is set.
+ * and kept on top while the view model's IsTopMost is set; its place and state are kept per room.
  */
 using System.Windows;
+using ElneRo.Services;
 using ElneRo.ViewModels;
 
 namespace ElneRo.Views;
@@ -13,5 +14,18 @@ public partial class RoomPopupWindow : Window
     {
         InitializeComponent();
         DataContext = vm;
+        // Place, size, topmost and font size come back from the room's saved state. Closing saves
+        // them, marked open when the app is shutting down, so the window reopens at the next start.
+        var roomId = vm.SelectedThreadRoom!.Id;
+        var s = SettingsService.LoadPopupWindowState(roomId);
+        if (s.Width > 0 && s.Height > 0)
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            (Left, Top, Width, Height) = (s.X, s.Y, s.Width, s.Height);
+            vm.IsTopMost = s.Topmost;
+            vm.BubbleFontSize = s.FontSize;
+        }
+        Closed += (_, _) => SettingsService.SavePopupWindowState(roomId, Left, Top, Width, Height,
+            wasOpen: vm.MainVm.IsShuttingDown, topmost: vm.IsTopMost, fontSize: vm.BubbleFontSize);
     }
 }
