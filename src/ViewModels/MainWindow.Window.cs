@@ -1,6 +1,6 @@
 /*
  * The main window: a rail (quick notes, search, trash, update, lock, settings), the sidebar, the
- * open room's memo thread or the trash, the global search panel and the settings page over a
+ * open room's memo thread, the selected folder's room cards or the trash, the global search panel and the settings page over a
  * MainViewModel. It keeps a tray icon, shows reminder cards, saves and restores its geometry with
  * the session, takes the login window's place when sign-in ends, and comes to the front when a
  * second copy of the app broadcasts App.ShowMeMsg. Its X button sends it to the tray while the
