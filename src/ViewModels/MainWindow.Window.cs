@@ -1,5 +1,6 @@
 /*
- * The main window: a rail (quick notes, search, trash, update, lock, settings), the sidebar, the
+ * The main window: a rail (quick notes, search, trash, update, lock, settings and the project
+ * groups, which it adds, renames, locks, deletes and reorders), the sidebar, the
  * open room's memo thread, the selected folder's room cards or the trash, the global search panel and the settings page over a
  * MainViewModel. It keeps a tray icon, shows reminder cards, saves and restores its geometry with
  * the session, takes the login window's place when sign-in ends, and comes to the front when a
@@ -8,9 +9,11 @@
  */
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
+using ElneRo.Helpers;
 using ElneRo.Models;
 using ElneRo.ViewModels;
 using ElneRo.Views;
@@ -23,6 +26,9 @@ public partial class MainWindow : Window
     private readonly WinForms.NotifyIcon _tray = new() { Text = "ElneRo", Visible = true };
     private bool _closingForLogout;
     private bool _exiting;
+    private ProjectGroup? _groupPressed;
+    private Point _groupPressAt;
+    private bool _groupDragging;
 
     public MainViewModel Vm { get; }
 
@@ -43,6 +49,43 @@ public partial class MainWindow : Window
         {
             if (e.Key == Key.K && Keyboard.Modifiers == ModifierKeys.Control) { ToggleGlobalSearch(); e.Handled = true; }
             else if (GlobalSearchPanel.IsVisible && GlobalSearchPanel.HandleKey(e)) e.Handled = true;
+        };
+        // A locked group opens for the account password or PIN, checked as the unlock screen checks them.
+        vm.RequestUnlock = name =>
+        {
+            var app = (App)Application.Current;
+            var input = PromptDialog.Show("잠긴 그룹", $"'{name}' 그룹을 열려면 비밀번호 또는 PIN을 입력하세요.",
+                owner: this, usePassword: true);
+            if (string.IsNullOrEmpty(input) || app.Supabase.UserId is not { } userId) return false;
+            var derived = Services.CryptoService.DeriveKey(input, userId);
+            if (app.KeyStore.VerifyKey(derived, userId)) return true;
+            try
+            {
+                if (app.Supabase.GetPinKey() is { } pinKey
+                    && app.KeyStore.VerifyKey(Convert.FromBase64String(Services.CryptoService.Decrypt(derived, pinKey)), userId))
+                    return true;
+            }
+            catch { }
+            ConfirmDialog.Alert("잠긴 그룹", "비밀번호 또는 PIN이 올바르지 않습니다.", "확인", "IconLock");
+            return false;
+        };
+        // Dragging a rail group onto another reorders the groups; the upper half puts it before.
+        PreviewMouseMove += (_, e) =>
+        {
+            if (_groupPressed == null || e.LeftButton != MouseButtonState.Pressed) return;
+            if (!_groupDragging && (e.GetPosition(this) - _groupPressAt).Length < SystemParameters.MinimumVerticalDragDistance * 2) return;
+            _groupDragging = true;
+            CrossDrag.Highlight(CrossDrag.ButtonUnderCursor(this, "GroupBtn"));
+        };
+        PreviewMouseLeftButtonUp += async (_, _) =>
+        {
+            if (_groupPressed is not { } source) return;
+            _groupPressed = null;
+            var target = CrossDrag.ButtonUnderCursor(this, "GroupBtn");
+            CrossDrag.ClearHighlight();
+            if (!_groupDragging || target?.Tag is not ProjectGroup onto || onto.Id == source.Id) return;
+            try { await Vm.ReorderProjectGroupAsync(source.Id, onto.Id, CrossDrag.CursorYIn(target) < target.ActualHeight / 2); }
+            catch (Exception ex) { ShowProjectGroupError("그룹 순서를 바꾸지 못했습니다.", ex); }
         };
         vm.CloseAllPanelsCallback = () =>
         {
@@ -96,6 +139,55 @@ public partial class MainWindow : Window
     {
         SettingsPanel.LoadCurrentSettings();
         SettingsOverlay.Visibility = Visibility.Visible;
+    }
+
+    // ── project groups on the rail ──
+
+    private void Archive_Click(object sender, RoutedEventArgs e) => Vm.SelectedProjectGroupId = null;
+
+    private void Group_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        _groupPressed = (sender as FrameworkElement)?.Tag as ProjectGroup;
+        _groupPressAt = e.GetPosition(this);
+        _groupDragging = false;
+    }
+
+    private void Group_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: ProjectGroup g } && Vm.EnsureGroupUnlocked(g))
+            Vm.SelectedProjectGroupId = g.Id;
+    }
+
+    private async void AddGroup_Click(object sender, RoutedEventArgs e)
+    {
+        var name = PromptDialog.Show("새 그룹", "그룹 이름을 입력하세요 (최대 20자):", maxLength: 20, owner: this);
+        if (name == null) return;
+        try { await Vm.AddProjectGroupAsync(name); }
+        catch (Exception ex) { ShowProjectGroupError("그룹을 만들지 못했습니다.", ex); }
+    }
+
+    private async void RenameGroup_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not MenuItem { Tag: ProjectGroup g }) return;
+        var name = PromptDialog.Show("이름 바꾸기", "새 이름 (최대 20자):", g.Name, 20, owner: this);
+        if (name == null) return;
+        try { await Vm.RenameProjectGroupAsync(g, name); }
+        catch (Exception ex) { ShowProjectGroupError("그룹 이름을 바꾸지 못했습니다.", ex); }
+    }
+
+    private async void LockGroup_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not MenuItem { Tag: ProjectGroup g }) return;
+        try { await Vm.SetGroupLockedAsync(g, !g.IsLocked); }
+        catch (Exception ex) { ShowProjectGroupError("그룹 잠금을 바꾸지 못했습니다.", ex); }
+    }
+
+    private async void DeleteGroup_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not MenuItem { Tag: ProjectGroup g }) return;
+        if (!ConfirmDialog.Show("그룹 삭제", $"'{g.Name}' 그룹을 삭제하시겠습니까?\n그룹의 프로젝트는 보관함으로 옮겨집니다.", "삭제", "IconTrash2", danger: true)) return;
+        try { await Vm.DeleteProjectGroupAsync(g); }
+        catch (Exception ex) { ShowProjectGroupError("그룹을 삭제하지 못했습니다.", ex); }
     }
 
     public void ToggleGlobalSearch()
