@@ -131,7 +131,7 @@ public class BackendTests
     }
 
     [Fact]
-    public async Task SearchCacheSyncBringsInNewMemosAndDropsDeletedOnes()
+    public async Task SearchCacheSyncBringsInNewCheckedAndEditedMemosAndDropsDeletedOnes()
     {
         var svc = await SignedInAsync();
         var room = await RoomAsync(svc);
@@ -145,6 +145,14 @@ public class BackendTests
         await svc.DeleteMemoAsync(gone.Id);
         await sync.SyncAsync();
         Assert.Equal(kept.Id, Assert.Single(cache.All(svc.UserId!)).Id);
+
+        await svc.SetMemoCheckedAsync(kept.Id, true);
+        await sync.SyncAsync();
+        Assert.True(Assert.Single(cache.All(svc.UserId!)).Checked);
+
+        await svc.UpdateMemoContentAsync(kept.Id, "edited");
+        await sync.SyncAsync();
+        Assert.Equal("edited", Assert.Single(cache.All(svc.UserId!)).Content);
     }
 
     [Fact]
@@ -156,25 +164,6 @@ public class BackendTests
         var loaded = (await svc.LoadBrainSettingsAsync())!;
         Assert.Equal("dark", (string?)loaded["theme"]);
         Assert.Equal(1.2, (double?)loaded["fontScale"]);
-    }
-
-    [Fact]
-    public async Task MemoCheckedOrEditedAfterASyncReachesTheCacheOnTheNextSync()
-    {
-        var svc = await SignedInAsync();
-        var room = await RoomAsync(svc);
-        var cache = new LocalSearchCache(Path.Combine(Path.GetTempPath(), "elnero-sync-" + Guid.NewGuid().ToString("N") + ".db"));
-        var sync = new SearchCacheSyncService(svc, cache);
-        var memo = await svc.AddMemoAsync(room, "before");
-        await sync.SyncAsync();
-
-        await svc.SetMemoCheckedAsync(memo.Id, true);
-        await sync.SyncAsync();
-        Assert.True(Assert.Single(cache.All(svc.UserId!)).Checked);
-
-        await svc.UpdateMemoContentAsync(memo.Id, "after");
-        await sync.SyncAsync();
-        Assert.Equal("after", Assert.Single(cache.All(svc.UserId!)).Content);
     }
 
     [Fact]
