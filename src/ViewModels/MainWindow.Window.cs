@@ -1,8 +1,8 @@
 /*
  * The main window: a rail (quick notes, search, trash, update, lock, settings and the project
- * groups, which it adds, renames, locks, deletes and reorders), the sidebar, the
- * open room's memo thread, the selected folder's room cards or the trash, the global search panel and the settings page over a
- * MainViewModel. It keeps a tray icon, shows reminder cards, saves and restores its geometry with
+ * groups, which it adds, renames, locks, deletes and reorders), the sidebar, the open room's memo
+ * thread, the selected folder's room cards or the trash, the global search panel and the settings
+ * page over a MainViewModel. It keeps a tray icon, shows reminder cards, saves and restores its geometry with
  * the session, takes the login window's place when sign-in ends, and comes to the front when a
  * second copy of the app broadcasts App.ShowMeMsg. Its X button sends it to the tray while the
  * close-to-tray setting is on; otherwise closing it ends the app, except on logout.
