@@ -64,6 +64,7 @@ namespace Supabase.Gotrue
                 CurrentSession = null;
                 _persistence?.DestroySession();
             }
+            catch (Exception e) when (e is GotrueException or HttpRequestException or TaskCanceledException) { }
         }
 
         public Task<Session?> SignUp(string email, string password) =>
