@@ -149,10 +149,10 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         // Without a key nothing can be decrypted, so the insert is ignored instead of showing
         // ciphertext.
         if (_keyStore.GetKey() is not { } b) return;
+        if (_recentlyMovedAwayIds.ContainsKey(row.Id)) return; // 옮겨진 메모 — 원본 행의 전송이 늦게 도착한 것
         // 같은 방을 보고 있는 팝업 창 쪽에도 통지
         ApplyInsertToOpenPopups(row);
         if (row.ThreadRoomId != SelectedThreadRoom?.Id) return;
-        if (_recentlyMovedAwayIds.ContainsKey(row.Id)) return; // 옮겨진 메모 — 원본 행의 전송이 늦게 도착한 것
         string content;
         // If decryption fails the memo is still added, with a placeholder text, so its id, order
         // and check state stay in sync.
