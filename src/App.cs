@@ -75,6 +75,8 @@ namespace ElneRo
         /// handler clears it.
         /// </summary>
         private bool _isLocked;
+        /// <summary>True while the unlock window stands in for the hidden windows.</summary>
+        internal bool IsLocked => _isLocked;
         /// <summary>
         /// Text of the last error shown in a dialog; an identical message is still logged but not
         /// shown again.

@@ -310,6 +310,33 @@ namespace ElneRo.ViewModels
             GlobalSearch = new GlobalSearchViewModel(this, supabase);
             // FolderThreadRoomCount is computed, so any change to the room list must announce it.
             ThreadRooms.CollectionChanged += (_, _) => OnPropertyChanged(nameof(FolderThreadRoomCount));
+            // Room cards and search rows draw a room in its project's colour: it is set as a room
+            // comes in or changes project, and as a project comes in or changes colour.
+            ThreadRooms.CollectionChanged += (_, e) =>
+            {
+                if (e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Add) return;
+                foreach (ThreadRoom r in e.NewItems!)
+                {
+                    r.ProjectColor = FindProject(r.ProjectId)?.Color ?? "";
+                    r.PropertyChanged += (_, pe) =>
+                    {
+                        if (pe.PropertyName == nameof(ThreadRoom.ProjectId)) r.ProjectColor = FindProject(r.ProjectId)?.Color ?? "";
+                    };
+                }
+            };
+            Projects.CollectionChanged += (_, e) =>
+            {
+                if (e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Add) return;
+                foreach (Project p in e.NewItems!)
+                {
+                    ColorRoomsOf(p);
+                    p.PropertyChanged += (_, pe) => { if (pe.PropertyName == nameof(Project.Color)) ColorRoomsOf(p); };
+                }
+            };
+            void ColorRoomsOf(Project p)
+            {
+                foreach (var r in ThreadRooms.Where(r => r.ProjectId == p.Id)) r.ProjectColor = p.Color ?? "";
+            }
             // Keeps exactly one PropertyChanged handler on each memo that is added or removed
             // individually.
             MemoMessages.CollectionChanged += (_, e) =>

@@ -87,6 +87,13 @@ public partial class MainWindow : Window
             try { await Vm.ReorderProjectGroupAsync(source.Id, onto.Id, CrossDrag.CursorYIn(target) < target.ActualHeight / 2); }
             catch (Exception ex) { ShowProjectGroupError("그룹 순서를 바꾸지 못했습니다.", ex); }
         };
+        // A group press whose capture is taken away (another window, Esc) ends without a drop.
+        LostMouseCapture += (_, _) =>
+        {
+            if (_groupPressed == null) return;
+            _groupPressed = null;
+            CrossDrag.ClearHighlight();
+        };
         vm.CloseAllPanelsCallback = () =>
         {
             GlobalSearchPanel.Close();
@@ -126,11 +133,16 @@ public partial class MainWindow : Window
         return IntPtr.Zero;
     }
 
+    // While the app is locked the unlock window comes forward instead, and this one stays hidden.
     private void BringToFront()
     {
-        Show();
-        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
-        Activate();
+        Window? w = ((App)Application.Current).IsLocked
+            ? Application.Current.Windows.OfType<AuthWindow>().FirstOrDefault(a => a.DataContext is UnlockViewModel)
+            : this;
+        if (w == null) return;
+        w.Show();
+        if (w.WindowState == WindowState.Minimized) w.WindowState = WindowState.Normal;
+        w.Activate();
     }
 
     private void Search_Click(object sender, RoutedEventArgs e) => ToggleGlobalSearch();
@@ -184,7 +196,8 @@ public partial class MainWindow : Window
 
     private async void DeleteGroup_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not MenuItem { Tag: ProjectGroup g }) return;
+        // Deleting moves a locked group's projects to 보관함, so it needs the group opened first.
+        if (sender is not MenuItem { Tag: ProjectGroup g } || !Vm.EnsureGroupUnlocked(g)) return;
         if (!ConfirmDialog.Show("그룹 삭제", $"'{g.Name}' 그룹을 삭제하시겠습니까?\n그룹의 프로젝트는 보관함으로 옮겨집니다.", "삭제", "IconTrash2", danger: true)) return;
         try { await Vm.DeleteProjectGroupAsync(g); }
         catch (Exception ex) { ShowProjectGroupError("그룹을 삭제하지 못했습니다.", ex); }

@@ -1,8 +1,9 @@
 /*
  * The selected folder's rooms as cards in the main window, shown while no room is open there.
- * A click opens the room; Ctrl+click picks several cards; dragging a card (or the picked cards)
- * onto another card reorders them, and onto a folder of the sidebar moves the room there. Each
- * card is the Border named CardBorder whose Tag is its room, which memo drags look for too.
+ * A click opens the room, or brings forward the window it is open in; Ctrl+click picks several
+ * cards; dragging a card (or the picked cards) onto another card reorders them, and onto a folder
+ * of the sidebar moves the room there. Each card is the Border named CardBorder whose Tag is its
+ * room, which memo drags look for too.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -130,7 +131,10 @@ public partial class FolderBoardView : UserControl
         if (!_dragging)
         {
             _picked.Clear();
-            Vm.NavigateToRoom(room);
+            Refresh();
+            // A room open in its own window is brought forward there; the main view would not show it.
+            if (room.IsOpenAsPopup) Vm.OpenAsPopup(room);
+            else Vm.NavigateToRoom(room);
             return;
         }
         switch (target)

@@ -713,7 +713,7 @@ namespace ElneRo.Views
                 if (btn.Tag is not ElneRo.Models.Project p) continue;
                 var isExpanded = _expandedProjectIds.Contains(p.Id);
 
-                btn.Style = (Style)FindResource("SidebarItem");
+                btn.Style = (Style)FindResource(p.IsSeparator ? "SidebarSeparatorItem" : "SidebarItem");
 
                 // The folder list and tree are looked up inside the row's own StackPanel, so each
                 // project touches only its own children.
