@@ -205,6 +205,13 @@ public partial class PopupRoomVm : ObservableObject, IRoomVm
         Rebuild();
     }
 
+    /// <summary>Takes the pin off the pinned memo (the pin banner's button).</summary>
+    [RelayCommand]
+    private void UnpinMemo()
+    {
+        if (PinnedMessage is { } pinned) PinMemo(pinned.Id);
+    }
+
     /// <summary>Pins or unpins the room, as the main window does.</summary>
     [RelayCommand]
     private Task TogglePin(string id) => MainVm.TogglePinCommand.ExecuteAsync(id);
@@ -286,6 +293,14 @@ public partial class PopupRoomVm : ObservableObject, IRoomVm
             await AddAsync(m.Content, targetRoomId, m.IsAttachment, 0, m.TagIds, null, m.Checked);
             await RemoveAsync(m);
         }
+    }
+
+    // Leaving selection mode clears each memo's flag, as the main view model does, so a later
+    // selection starts empty.
+    partial void OnIsSelectionModeChanged(bool value)
+    {
+        if (!value)
+            foreach (var m in MemoMessages) m.IsSelected = false;
     }
 
     public List<string> TakeSelectedMemoIdsAndExitSelectionMode()

@@ -192,10 +192,11 @@ namespace ElneRo.Views
         }
 
         /// <summary>
-        /// These are the element names that mark a bubble hit in the item template.
+        /// These are the element names that mark a bubble hit (a separator memo counts) in the item
+        /// templates.
         /// </summary>
         static bool IsBubbleHitName(string? name) =>
-            name == "BubbleBorder" || name == "AttachmentTagColumn";
+            name == "BubbleBorder" || name == "AttachmentTagColumn" || name == "SeparatorRow";
 
         void StartRubberBand(Point current)
         {

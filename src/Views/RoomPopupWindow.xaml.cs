@@ -1,6 +1,7 @@
 /*
  * A room opened in its own window: the memo thread view over a PopupRoomVm, titled with the room
- * and kept on top while the view model's IsTopMost is set; its place and state are kept per room.
+ * and kept on top while the view model's IsTopMost is set; its normal place and state are kept per
+ * room.
  */
 using System.Windows;
 using ElneRo.Services;
@@ -25,7 +26,13 @@ public partial class RoomPopupWindow : Window
             vm.IsTopMost = s.Topmost;
             vm.BubbleFontSize = s.FontSize;
         }
-        Closed += (_, _) => SettingsService.SavePopupWindowState(roomId, Left, Top, Width, Height,
-            wasOpen: vm.MainVm.IsShuttingDown, topmost: vm.IsTopMost, fontSize: vm.BubbleFontSize);
+        // A maximized or minimized window keeps its normal place in RestoreBounds, which is empty
+        // once the window has closed, so the state is saved while it closes.
+        Closing += (_, _) =>
+        {
+            var r = WindowState == WindowState.Normal ? new Rect(Left, Top, Width, Height) : RestoreBounds;
+            SettingsService.SavePopupWindowState(roomId, r.Left, r.Top, r.Width, r.Height,
+                wasOpen: vm.MainVm.IsShuttingDown, topmost: vm.IsTopMost, fontSize: vm.BubbleFontSize);
+        };
     }
 }
