@@ -312,16 +312,14 @@ namespace ElneRo.ViewModels
             ThreadRooms.CollectionChanged += (_, _) => OnPropertyChanged(nameof(FolderThreadRoomCount));
             // Room cards and search rows draw a room in its project's colour: it is set as a room
             // comes in or changes project, and as a project comes in or changes colour.
+            void ColorRoom(ThreadRoom r) => r.ProjectColor = FindProject(r.ProjectId)?.Color ?? "";
             ThreadRooms.CollectionChanged += (_, e) =>
             {
                 if (e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Add) return;
                 foreach (ThreadRoom r in e.NewItems!)
                 {
-                    r.ProjectColor = FindProject(r.ProjectId)?.Color ?? "";
-                    r.PropertyChanged += (_, pe) =>
-                    {
-                        if (pe.PropertyName == nameof(ThreadRoom.ProjectId)) r.ProjectColor = FindProject(r.ProjectId)?.Color ?? "";
-                    };
+                    ColorRoom(r);
+                    r.PropertyChanged += (_, pe) => { if (pe.PropertyName == nameof(ThreadRoom.ProjectId)) ColorRoom(r); };
                 }
             };
             Projects.CollectionChanged += (_, e) =>
