@@ -175,7 +175,7 @@ LANGUAGE sql STABLE AS $$
         GROUP BY a.id, p.name) u
 $$;
 
--- Every account has its user_settings row from sign-up on; the app only PATCHes it.
+-- Every account has its user_settings row from sign-up on.
 CREATE OR REPLACE FUNCTION user_settings_row() RETURNS trigger LANGUAGE plpgsql AS $$
 BEGIN
     INSERT INTO user_settings (user_id) VALUES (NEW.id) ON CONFLICT (user_id) DO NOTHING;

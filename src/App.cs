@@ -182,7 +182,7 @@ namespace ElneRo
             // Each of the three steps has its own try, so a failure in the folder, registry or
             // shortcut step does not stop the others, and all errors are swallowed so startup goes
             // on. Folder step: when only the old app-data folder exists it is moved whole; when
-            // both exist, top-level files missing from the new folder are copied without
+            // both exist, files (subfolders included) missing from the new folder are copied without
             // overwriting, then the old folder is deleted recursively.
             try
             {
@@ -200,9 +200,10 @@ namespace ElneRo
                     }
                     else
                     {
-                        foreach (var f in Directory.GetFiles(oldDir))
+                        foreach (var f in Directory.GetFiles(oldDir, "*", SearchOption.AllDirectories))
                         {
-                            var dest = Path.Combine(newDir, Path.GetFileName(f));
+                            var dest = Path.Combine(newDir, Path.GetRelativePath(oldDir, f));
+                            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                             // Files already in the new folder win, so anything written under the
                             // new name is never replaced by an older copy.
                             if (!File.Exists(dest)) File.Copy(f, dest);

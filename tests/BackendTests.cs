@@ -39,12 +39,18 @@ public class BackendTests
     private static async Task<string> InviteCodeAsync()
     {
         var code = Guid.NewGuid().ToString("N")[..10];
+        await DbAsync("INSERT INTO invite_codes (code) VALUES (@c)", code);
+        return code;
+    }
+
+    /// <summary>Runs one statement on the backend's database with @c bound to the value.</summary>
+    private static async Task<object?> DbAsync(string sql, string value)
+    {
         await using var db = NpgsqlDataSource.Create(Environment.GetEnvironmentVariable("ELNERO_DB")
             ?? "Host=/tmp/elnero-pg;Port=55432;Username=postgres;Database=elnero");
-        await using var cmd = db.CreateCommand("INSERT INTO invite_codes (code) VALUES (@c)");
-        cmd.Parameters.AddWithValue("c", code);
-        await cmd.ExecuteNonQueryAsync();
-        return code;
+        await using var cmd = db.CreateCommand(sql);
+        cmd.Parameters.AddWithValue("c", value);
+        return await cmd.ExecuteScalarAsync();
     }
 
     [Fact]
@@ -156,9 +162,25 @@ public class BackendTests
     }
 
     [Fact]
+    public async Task AProfileEnsuredRightAfterLoginKeepsTheStoredRow()
+    {
+        var svc = await SignedInAsync();
+        await svc.SavePinKeyAsync("wrapped");
+        await DbAsync("UPDATE profiles SET name = 'Kim' WHERE id = @c", svc.UserId!);
+        await svc.LoginAsync(svc.UserEmail!, "password123");
+        // What LoadProfileAsync falls back to when its first read fails.
+        await svc.EnsureProfileExistsAsync();
+        await svc.LoadProfileAsync();
+        Assert.True(svc.HasPin());
+        Assert.Equal("Kim", await DbAsync("SELECT name FROM profiles WHERE id = @c", svc.UserId!));
+    }
+
+    [Fact]
     public async Task SettingsMergedAfterSignUpLoadBack()
     {
         var svc = await SignedInAsync();
+        // A user with no settings row yet gets one from the first merge.
+        await DbAsync("DELETE FROM user_settings WHERE user_id = @c", svc.UserId!);
         Assert.True(await svc.MergeBrainSettingsAsync(new() { ["theme"] = "dark" }));
         Assert.True(await svc.MergeBrainSettingsAsync(new() { ["fontScale"] = 1.2 }));
         var loaded = (await svc.LoadBrainSettingsAsync())!;

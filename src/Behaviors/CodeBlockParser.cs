@@ -81,7 +81,7 @@ namespace ElneRo.Behaviors
             var todoRes = TodoBlockParser.TryParse(content);
             if (todoRes.IsTodo) return TodoBlockParser.ToPlainText(content);
             var res = TryParse(content);
-            if (!res.IsCode) return content!;
+            if (!res.IsCode) return content ?? "";
             return res.Body ?? "";
         }
 

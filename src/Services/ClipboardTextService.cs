@@ -56,9 +56,8 @@ public static class ClipboardTextService
             {
                 try
                 {
-                    // With copy: false the text does not stay on the clipboard after the app
-                    // exits.
-                    WpfClipboard.SetDataObject(normalized, copy: false);
+                    // With copy: true the text stays on the clipboard after the app exits.
+                    WpfClipboard.SetDataObject(normalized, copy: true);
                     return true;
                 }
                 catch (ExternalException)

@@ -1,8 +1,9 @@
 /*
  * Holds one process-wide online flag, reached through the Instance singleton and starting online.
  * Successful database actions reset a failure counter and set online; failures count only when
- * IsNetworkError finds a network cause, going offline at the second in a row. The Realtime socket
- * sets the flag directly in both directions, and only a socket coming online clears the counter.
+ * IsNetworkError finds a network cause, going offline at the second in a row. A Realtime socket
+ * coming online sets the flag and clears the counter; a socket going down leaves both to the
+ * action failures.
  * Changes are marshalled to the WPF dispatcher so bindings to IsOnline and IsOffline update on the
  * UI thread.
  */
@@ -64,8 +65,9 @@ public partial class ConnectivityService : ObservableObject
     /// <summary>Realtime 소켓 상태(보조 신호) — 복귀는 즉시, 끊김은 액션 실패 카운트를 기다린다</summary>
     public void SetFromSocket(bool online)
     {
-        if (online) lock (_gate) _consecutiveFailures = 0;
-        Set(online);
+        if (!online) return;
+        lock (_gate) _consecutiveFailures = 0;
+        Set(true);
     }
 
     /// <summary>

@@ -169,7 +169,8 @@ public class SupabaseService
 
     /// <summary>
     /// Maps socket state onto ConnectivityService: Open marks the app online and re-registers the
-    /// feeds, while Close and Error mark it offline. Any other state is ignored.
+    /// feeds, while Close and Error are passed on, where going offline waits for failed actions.
+    /// Any other state is ignored.
     /// </summary>
     private void OnRealtimeStateChanged(
         Supabase.Realtime.Interfaces.IRealtimeClient<Supabase.Realtime.RealtimeSocket,
@@ -289,9 +290,9 @@ public class SupabaseService
     public bool IsAdmin => _isAdmin;
 
     /// <summary>
-    /// Upserts the whole row from the cached fields, so the row receives whatever the cache holds
-    /// at that moment; right after ResetProfileState that means null pin, null invite code and
-    /// false flags. Does nothing when logged out or not initialized.
+    /// Inserts the row from the cached fields when there is none; an existing row is left as it
+    /// is, so a cache just reset by ResetProfileState cannot wipe its pin, invite code or flags.
+    /// Does nothing when logged out or not initialized.
     /// </summary>
     public async Task EnsureProfileExistsAsync()
     {
@@ -305,7 +306,7 @@ public class SupabaseService
             IsTester = _isTester,
             TesterKey = _testerKey,
             IsAdmin = _isAdmin
-        });
+        }, new Supabase.Postgrest.QueryOptions { DuplicateResolution = Supabase.Postgrest.QueryOptions.DuplicateResolutionType.IgnoreDuplicates });
     }
 
     /// <summary>
@@ -1263,8 +1264,10 @@ public class SupabaseService
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             http.DefaultRequestHeaders.Add("apikey", _anonKey);
             http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            var body = new System.Text.Json.Nodes.JsonObject { ["brain_settings"] = current }.ToJsonString();
-            var resp = await http.PatchAsync($"{_url}/rest/v1/user_settings?user_id=eq.{_userId}",
+            // An upsert, so a user with no row yet gets one instead of a PATCH that matches nothing.
+            http.DefaultRequestHeaders.Add("Prefer", "resolution=merge-duplicates");
+            var body = new System.Text.Json.Nodes.JsonObject { ["user_id"] = _userId, ["brain_settings"] = current }.ToJsonString();
+            var resp = await http.PostAsync($"{_url}/rest/v1/user_settings",
                 new StringContent(body, System.Text.Encoding.UTF8, "application/json"));
             return resp.IsSuccessStatusCode;
         }

@@ -115,8 +115,8 @@ public static class TagService
     {
         try
         {
-            // The count becomes the sort order, which places the new tag after every existing one.
-            var sortOrder = Items.Count;
+            // One past the highest sort order places the new tag after every existing one.
+            var sortOrder = Items.Count == 0 ? 0 : Items.Max(t => t.SortOrder) + 1;
             var id = await supa.AddTagAsync(name, DisplayColor, sortOrder);
             if (id == null) return null;
             // If a tag with the returned id is already present, for example after a refresh, that

@@ -98,8 +98,8 @@ public class Rest(string connectionString)
         return (string)(await Scalar($"SELECT coalesce(json_agg(x), '[]'::json)::text FROM ({sql}) x", ps.ToArray()))!;
     }
 
-    /// <summary>Inserts the body's rows (object or array); an upsert merges on the primary key.</summary>
-    public async Task<string> InsertAsync(string table, JsonNode? body, bool upsert, string userId)
+    /// <summary>Inserts the body's rows (object or array); an upsert merges on the primary key, or skips rows already there when ignore is set.</summary>
+    public async Task<string> InsertAsync(string table, JsonNode? body, bool upsert, string userId, bool ignore = false)
     {
         var cols = Columns(table);
         if (table == "invite_codes") throw new ApiError(403, "read only");
@@ -114,12 +114,12 @@ public class Rest(string connectionString)
         var list = string.Join(", ", names.Select(n => Quote(cols, n)));
         var ps = new List<NpgsqlParameter> { new("body", NpgsqlTypes.NpgsqlDbType.Json) { Value = rows.ToJsonString() } };
         var sql = $"INSERT INTO \"{table}\" AS t ({list}) SELECT {list} FROM json_populate_recordset(NULL::\"{table}\", @body) t WHERE {Scope(table, userId, ps)}";
-        if (upsert)
+        if (upsert || ignore)
         {
             var keys = _keys[table];
             var rest = names.Where(n => !keys.Contains(n)).Select(n => $"\"{n}\" = EXCLUDED.\"{n}\"").ToList();
             sql += $" ON CONFLICT ({string.Join(", ", keys.Select(k => $"\"{k}\""))}) " +
-                   (rest.Count == 0 ? "DO NOTHING" : $"DO UPDATE SET {string.Join(", ", rest)} WHERE {Scope(table, userId, ps)}");
+                   (rest.Count == 0 || ignore ? "DO NOTHING" : $"DO UPDATE SET {string.Join(", ", rest)} WHERE {Scope(table, userId, ps)}");
         }
         var result = await Write($"WITH w AS ({sql} RETURNING t.*, (t.xmax = 0) AS inserted__) " +
             "SELECT json_build_object('new', coalesce(json_agg(w), '[]'::json), 'old', '[]'::json)::text FROM w", ps);

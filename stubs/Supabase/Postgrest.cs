@@ -15,6 +15,12 @@ using Supabase.Postgrest.Responses;
 
 namespace Supabase.Postgrest
 {
+    public class QueryOptions
+    {
+        public enum DuplicateResolutionType { MergeDuplicates, IgnoreDuplicates }
+        public DuplicateResolutionType DuplicateResolution { get; set; }
+    }
+
     public static class Constants
     {
         public enum Operator { Equals, GreaterThan, LessThanOrEqual, In, Is }
@@ -147,8 +153,9 @@ namespace Supabase.Postgrest
         public Task<ModeledResponse<TModel>> Insert(TModel model) =>
             Send(HttpMethod.Post, Body(model), "return=representation");
 
-        public Task<ModeledResponse<TModel>> Upsert(TModel model) =>
-            Send(HttpMethod.Post, Body(model), "return=representation,resolution=merge-duplicates");
+        public Task<ModeledResponse<TModel>> Upsert(TModel model, QueryOptions? options = null) =>
+            Send(HttpMethod.Post, Body(model), "return=representation,resolution=" +
+                (options?.DuplicateResolution == QueryOptions.DuplicateResolutionType.IgnoreDuplicates ? "ignore-duplicates" : "merge-duplicates"));
 
         public Task<ModeledResponse<TModel>> Update() =>
             Send(HttpMethod.Patch, _set.ToString(Formatting.None), "return=representation");
