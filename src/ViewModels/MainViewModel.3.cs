@@ -450,7 +450,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             // The full reload returns the mark as well, which may be null, so a later entry can
             // try the incremental path.
             var rows = await _supabase.LoadMemoRowsAsync(roomId);
-            return new Revalidation(null, BuildMemosFromRows(rows, key), mark);
+            return new Revalidation(null, FilterTombstoned(BuildMemosFromRows(rows, key)), mark);
         }
         catch { return null; }
     }

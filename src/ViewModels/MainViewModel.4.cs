@@ -188,8 +188,8 @@ public partial class MainViewModel : ObservableObject, IRoomVm
     private void HandleRemoteUpdate(MemoMessageRow row)
     {
         // Only memos already in the main list are updated. A row for a memo that is not loaded is
-        // not inserted here.
-        var existing = MemoMessages.FirstOrDefault(m => m.Id == row.Id);
+        // not inserted here. The lookup runs on the UI thread, which alone changes the list.
+        var existing = WpfApplication.Current.Dispatcher.Invoke(() => MemoMessages.FirstOrDefault(m => m.Id == row.Id));
         if (existing is null) return;
         if (_keyStore.GetKey() is not { } b) return;
         string content;

@@ -87,10 +87,18 @@ namespace ElneRo.ViewModels
             if (tempMsg.IsDeleteRequested) { await DiscardDeletedTempAsync(tempMsg, room.Id, content, null); return; }
 
             MemoMessageRow row;
-            // The insert and the room touch share one try, so a failure in either drops the
-            // placeholder everywhere it is shown.
-            try { row = await _supabase.AddMemoAsync(room.Id, encrypted, false, true, fileSize, tagIds, parentId); await _supabase.TouchThreadRoomAsync(room.Id); }
-            catch (Exception) { tempMsg.IsSending = false; RemovePendingUpload(room.Id, tempMsg); MemoMessages.Remove(tempMsg); RebuildDisplayList(); ResolveTempInRoomCaches(room.Id, tempMsg, null); RefreshRoomPreviewFromMemos(room); return; }
+            // A failed insert drops the placeholder everywhere it is shown, deletes the uploaded
+            // object and says so. A failed room touch after it is ignored, since the row is stored.
+            try { row = await _supabase.AddMemoAsync(room.Id, encrypted, false, true, fileSize, tagIds, parentId); }
+            catch (Exception ex)
+            {
+                tempMsg.IsSending = false; RemovePendingUpload(room.Id, tempMsg); MemoMessages.Remove(tempMsg); RebuildDisplayList(); ResolveTempInRoomCaches(room.Id, tempMsg, null); RefreshRoomPreviewFromMemos(room);
+                DeleteR2IfAttachment(content);
+                Application.Current.Dispatcher.Invoke(() =>
+                    ConfirmDialog.Alert("업로드 오류", $"'{fileName}' 파일 업로드에 실패했습니다.\n{ex.Message}", "확인", "IconPaperclip"));
+                return;
+            }
+            try { await _supabase.TouchThreadRoomAsync(room.Id); } catch { /* ignore failure */ }
             tempMsg.IsSending = false;
             RemovePendingUpload(room.Id, tempMsg);
 
@@ -291,19 +299,22 @@ namespace ElneRo.ViewModels
         /// <summary>복수 선택 체크/언체크 — 항목별 debounce를 취소하고 전부 같은 값으로 맞춘 뒤 병렬 쓰기.</summary>
         public async Task BulkSetCheckedAsync(List<MemoMessage> msgs, bool value)
         {
+            var toWrite = new List<MemoMessage>();
             foreach (var m in msgs)
             {
                 if (_checkDebounce.TryGetValue(m.Id, out var debounce))
                 {
                     debounce.Cancel();
                     debounce.Dispose();
+                    toWrite.Add(m);
                 }
                 // Removed even when no timer existed, so no stale entry survives.
                 _checkDebounce.Remove(m.Id);
-                // Only memos whose value actually changes are marked and mirrored, but every memo
-                // in msgs is written below.
+                // Only memos whose value changes here or whose tap was still waiting are written
+                // below, so a failed write never reverts a memo the server already holds.
                 if (m.Checked != value)
                 {
+                    if (!toWrite.Contains(m)) toWrite.Add(m);
                     m.Checked = value;
                     MarkLocalCheckedWrite(m.Id, value);
                     MirrorSearchCacheChecked(m.Id, value);
@@ -313,7 +324,7 @@ namespace ElneRo.ViewModels
             if (SelectedThreadRoom is not null) RefreshRoomPreviewFromMemos(SelectedThreadRoom);
 
             // Writes run in parallel, and each failed write reverts only its own memo.
-            await Task.WhenAll(msgs.Select(m => WriteCheckedAsync(m.Id, m)));
+            await Task.WhenAll(toWrite.Select(m => WriteCheckedAsync(m.Id, m)));
         }
 
         // 서버에 아직 반영 안 된 체크 토글(debounce 대기 중)이 있으면 취소하고
@@ -471,13 +482,14 @@ namespace ElneRo.ViewModels
             }
             if (failed.Count > 0)
             {
-                // Failed memos go back in ascending index order: targets at 2 and 5 are inserted
-                // at 2 and then 5, which restores both positions.
+                // Failed memos go back in ascending index order, each index less the deleted
+                // targets before it: failed targets at 2 and 5 are inserted at 2 and then 5, and
+                // when only 5 failed after 2 was deleted it goes back at 4.
                 foreach (var (idx, m) in failed.OrderBy(p => p.idx))
                 {
                     m.IsDeleteRequested = false;
                     // Clamped because the list may have shrunk meanwhile.
-                    var insertAt = Math.Min(idx, MemoMessages.Count);
+                    var insertAt = Math.Min(idx - targets.Count(t => t.idx < idx && !failed.Contains(t)), MemoMessages.Count);
                     MemoMessages.Insert(insertAt, m);
                 }
                 RebuildDisplayList();

@@ -387,9 +387,9 @@ namespace ElneRo.ViewModels
                     m.IsAttachment, m.Attachment?.Size ?? 0,
                     m.TagIds, m.ParentId);
                 ConnectivityService.Instance.ReportSuccess();
-                // Updating the room's timestamp follows a successful insert; if it throws, the
-                // bubble is marked failed again.
-                await _supabase.TouchThreadRoomAsync(m.ThreadRoomId);
+                // Updating the room's timestamp follows a successful insert; a failure there is
+                // ignored, since the memo is already stored.
+                try { await _supabase.TouchThreadRoomAsync(m.ThreadRoomId); } catch { /* ignore failure */ }
                 // A negative index means the bubble is not in the visible list, for example
                 // because the user switched rooms.
                 var idx = MemoMessages.IndexOf(m);

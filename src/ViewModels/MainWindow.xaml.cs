@@ -277,13 +277,14 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
                 _         => _supabase.PermanentDeleteThreadRoomAsync(i.Id)
             }));
         }
-        catch
+        catch (Exception ex)
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
                 foreach (var i in toDelete)
                     if (!TrashItems.Any(t => t.Id == i.Id)) TrashItems.Add(i);
                 ApplyTrashFilter();
+                ConfirmDialog.Alert("오류", $"영구 삭제 실패: {ex.Message}", "확인", "IconTriangleAlert");
             });
         }
     }
