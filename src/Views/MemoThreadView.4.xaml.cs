@@ -304,6 +304,10 @@ public partial class MemoThreadView : UserControl
         vm.NewMemoTagIds = null;
         SelectedTagsArea.Children.Clear();
         SelectedTagsArea.Visibility = Visibility.Collapsed;
+        // The code, sheet and todo modes' chip areas and the dropdown's marks are cleared too.
+        foreach (var area in new[] { SelectedTagsAreaCode, SelectedTagsAreaSheet, SelectedTagsAreaTodo })
+        { area.Children.Clear(); area.Visibility = Visibility.Collapsed; }
+        if (_hashTagDropdownOpen) RebuildHashTagButtons(_hashTagCurrentFilter);
         UpdateInputBoxTopSpacing();
     }
 

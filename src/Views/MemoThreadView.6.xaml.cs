@@ -193,20 +193,22 @@ namespace ElneRo.Views
         /// Writes a run's text wrapped in its tag, or recurses through a span's children inside the
         /// span's tag. LineBreak becomes '\n'. Empty runs and any other inline type are skipped.
         /// </summary>
-        private static void AppendInline(StringBuilder sb, Inline inline) {
+        private static void AppendInline(StringBuilder sb, Inline inline, string outerTag = "") {
             if (inline is Run run) {
                 if (string.IsNullOrEmpty(run.Text)) return;
                 var tag = GetInlineTag(run.FontFamily, run.FontWeight, run.Foreground as SolidColorBrush);
+                if (tag == outerTag) tag = "";
                 if (tag.Length > 0) sb.Append($"<{tag}>");
                 sb.Append(run.Text);
                 if (tag.Length > 0) sb.Append($"</{tag}>");
             } else if (inline is Span span) {
-                // Text properties are inherited by child inlines. As a result, a run inside a
-                // tagged span can report the same tag and be wrapped a second time.
+                // Text properties are inherited by child inlines, so a child that reports the tag
+                // already open around it is not wrapped a second time.
                 var tag = GetInlineTag(span.FontFamily, span.FontWeight, span.Foreground as SolidColorBrush);
+                if (tag == outerTag) tag = "";
                 if (tag.Length > 0) sb.Append($"<{tag}>");
                 foreach (var child in span.Inlines)
-                    AppendInline(sb, child);
+                    AppendInline(sb, child, tag.Length > 0 ? tag : outerTag);
                 if (tag.Length > 0) sb.Append($"</{tag}>");
             } else if (inline is LineBreak) {
                 sb.Append('\n');

@@ -41,7 +41,9 @@ public partial class MemoThreadView : UserControl
         if (confirmed)
         {
             // The separator is deleted through the view model's DeleteMemoCommand, keyed by its
-            // MessageId. The event is marked handled whether or not the user confirmed.
+            // MessageId. The event is marked handled whether or not the user confirmed, and before
+            // the await, while the event is still routing.
+            e.Handled = true;
             await Vm.DeleteMemoCommand.ExecuteAsync(sep.MessageId);
         }
         e.Handled = true;
@@ -154,6 +156,8 @@ public partial class MemoThreadView : UserControl
                 // The press highlight set above is removed before toggling, so a double-clicked
                 // bubble is not left highlighted.
                 ClearRightClickHighlightIfCurrent(msg);
+                // Handled before the await, while the click is still routing.
+                e.Handled = true;
                 await Vm.ToggleCheckCommand.ExecuteAsync(msg.Id);
             }
             _selectionAnchorMemoId = msg.Id;

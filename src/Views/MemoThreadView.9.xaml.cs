@@ -121,10 +121,11 @@ namespace ElneRo.Views
                 _bubbleGhost = null;
                 _draggingBubble = null;
                 ClearBubbleDropTarget();
-                if (Mouse.Captured == this) Mouse.Capture(null);
                 // Gathered bubbles are forgotten rather than restored on this path, unlike the
-                // merge path.
+                // merge path; forgotten before the capture release, whose LostMouseCapture handler
+                // would otherwise restore them.
                 _gatheringBubbles.Clear();
+                if (Mouse.Captured == this) Mouse.Capture(null);
                 ghostToFinalize?.RemoveWindowOnly();
                 if (movingSelection)
                 {

@@ -193,8 +193,10 @@ namespace ElneRo.Views
             SnippetService.EnsureLoaded();
             RebuildSlashSnippetButtons();
             // The static Changed event rebuilds the slash buttons whenever the snippet list
-            // changes. The subscription is not removed on Unloaded.
-            SnippetService.Changed += RebuildSlashSnippetButtons;
+            // changes. Like the tag event below, it is held only while the view is loaded, and
+            // each load rebuilds the buttons for changes made meanwhile.
+            Loaded += (_, _) => { SnippetService.Changed += RebuildSlashSnippetButtons; RebuildSlashSnippetButtons(); };
+            Unloaded += (_, _) => SnippetService.Changed -= RebuildSlashSnippetButtons;
 
             // 태그 라이브러리 로드
             TagService.EnsureLoaded();
@@ -209,7 +211,9 @@ namespace ElneRo.Views
                 System.Windows.Controls.Control.FontSizeProperty, typeof(System.Windows.Controls.RichTextBox))
                 .AddValueChanged(InputBox, (_, _) => UpdateInputMinHeight());
 
-            TimerPopup.StateTick += OnTimerStateTick;
+            // The static timer and font scale events are held only while the view is loaded.
+            Loaded += (_, _) => TimerPopup.StateTick += OnTimerStateTick;
+            Unloaded += (_, _) => TimerPopup.StateTick -= OnTimerStateTick;
             // 앱 시작 시 진행 중이던 타이머 복원
             TimerPopup.RestoreIfActive();
             // 서버 타이머 동기화 초기화
@@ -224,7 +228,8 @@ namespace ElneRo.Views
             };
 
             // 폰트 확대/축소 시 헤더 아이콘 오프셋 갱신
-            App.FontScaleChanged += ApplyHeaderIconScaleOffset;
+            Loaded += (_, _) => { App.FontScaleChanged += ApplyHeaderIconScaleOffset; ApplyHeaderIconScaleOffset(SettingsService.LoadFontScale()); };
+            Unloaded += (_, _) => App.FontScaleChanged -= ApplyHeaderIconScaleOffset;
             ApplyHeaderIconScaleOffset(SettingsService.LoadFontScale());
 
             // MemoList 내부 ScrollViewer에 ScrollChanged 핸들러 부착

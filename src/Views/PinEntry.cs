@@ -86,9 +86,12 @@ internal sealed class PinEntry
     {
         if (e.Key != Key.Back || sender is not TextBox box) return;
         var idx = Array.IndexOf(_boxes, box);
+        // A box that holds a digit loses only that digit; an empty one steps back and clears the
+        // previous box.
+        var hadDigit = _digits[idx] != '\0';
         _digits[idx] = '\0';
         box.Text = "";
-        if (idx > 0)
+        if (!hadDigit && idx > 0)
         {
             _digits[idx - 1] = '\0';
             _boxes[idx - 1].Text = "";

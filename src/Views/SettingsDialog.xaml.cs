@@ -524,9 +524,10 @@ namespace ElneRo.Views
             {
                 if (!IsLoaded) return;
                 // Any failure in derivation, encryption or saving shows one generic message. The
-                // typed digits are kept.
+                // typed digits are kept, and Set is enabled again for a retry.
                 PinErrorText.Text = "PIN 설정 중 오류가 발생했습니다.";
                 PinErrorText.Visibility = Visibility.Visible;
+                SetPinBtn.IsEnabled = true;
             }
             finally { _pinSetBusy = false; }
         }
