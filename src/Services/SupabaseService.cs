@@ -243,7 +243,7 @@ public class SupabaseService
 
     /// <summary>
     /// Reads the user's profile row and copies its flags, pin, invite code and name into fields. If
-    /// that read throws, it upserts a profile through EnsureProfileExistsAsync and reads again.
+    /// that read throws, it adds a missing profile through EnsureProfileExistsAsync and reads again.
     /// Only a failure of that second attempt can escape, and only when throwOnError is true. A null
     /// profile leaves the flags false and the strings null or empty.
     /// </summary>
