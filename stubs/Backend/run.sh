@@ -15,7 +15,10 @@ mkdir -p "$pg" && [ "$(id -u)" = 0 ] && chown postgres "$pg"
 if [ ! -f "$pg/data/PG_VERSION" ]; then
     "${as[@]}" "$bin/initdb" -D "$pg/data" -U postgres -A trust >/dev/null
 fi
-if ! "${as[@]}" "$bin/pg_ctl" -D "$pg/data" status >/dev/null 2>&1; then
+# A server that does not answer is started afresh; lock files left by a machine that stopped with it
+# running name a pid that another process may hold now, so they go first.
+if ! "$bin/pg_isready" -q -h "$pg" -p 55432; then
+    rm -f "$pg/data/postmaster.pid" "$pg/.s.PGSQL.55432" "$pg/.s.PGSQL.55432.lock"
     "${as[@]}" "$bin/pg_ctl" -D "$pg/data" -l "$pg/log" -w -o "-p 55432 -k $pg -c listen_addresses=''" start >/dev/null
 fi
 "$bin/psql" -h "$pg" -p 55432 -U postgres -tAc "SELECT 1 FROM pg_database WHERE datname = 'elnero'" | grep -q 1 \
