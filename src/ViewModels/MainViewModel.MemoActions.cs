@@ -467,6 +467,9 @@ namespace ElneRo.ViewModels
             foreach (var (_, m) in targets.OrderByDescending(p => p.idx))
             {
                 m.IsDeleteRequested = true;   // 삭제 커밋 전이라 늦게 도착한 로드/Realtime이 다시 추가하지 않도록 차단
+                // Loads build new objects from server rows, so the id is marked too until the
+                // delete is done.
+                _recentlyMovedAwayIds[m.Id] = 1;
                 MemoMessages.Remove(m);
             }
             RebuildDisplayList();
@@ -480,6 +483,11 @@ namespace ElneRo.ViewModels
                 try { await _supabase.DeleteMemoAsync(m.Id); DeleteR2IfAttachment(m.Content); }
                 catch { failed.Add((idx, m)); }
             }
+            // Failed ids are unmarked at once; deleted ones stay marked for 30 seconds, so fetches
+            // already in flight can't add them back.
+            foreach (var (_, m) in failed) _recentlyMovedAwayIds.TryRemove(m.Id, out _);
+            var deletedIds = targets.Except(failed).Select(p => p.m.Id).ToList();
+            _ = Task.Delay(30_000).ContinueWith(_ => { foreach (var id in deletedIds) _recentlyMovedAwayIds.TryRemove(id, out byte _); });
             if (failed.Count > 0)
             {
                 // Failed memos go back in ascending index order, each index less the deleted
