@@ -397,8 +397,8 @@ public partial class MemoThreadView : UserControl
                 {
                     try
                     {
-                        var t2r = ghostBubbleBorder.TransformToVisual(capturedElement);
-                        var borderTopLeft = t2r.Transform(new Point(0, 0));
+                        var toBubble = ghostBubbleBorder.TransformToVisual(capturedElement);
+                        var borderTopLeft = toBubble.Transform(new Point(0, 0));
                         ghostHandleOffset = borderTopLeft.X;
                     }
                     catch { }
@@ -606,9 +606,9 @@ public partial class MemoThreadView : UserControl
         // A row whose RenderTransform is another kind of transform has it replaced with a new
         // TranslateTransform.
         if (row.RenderTransform is TranslateTransform existing) return existing;
-        var neu = new TranslateTransform();
-        row.RenderTransform = neu;
-        return neu;
+        var created = new TranslateTransform();
+        row.RenderTransform = created;
+        return created;
     }
 
     /// <summary>visual tree에서 BubbleRow 중 ids에 속하는 행만 순서대로 반환.</summary>

@@ -65,7 +65,7 @@ public partial class MemoThreadView : UserControl
                     .Where(m => m != null)
                     .Select(m => (m.DeclaringType?.Name + "." + m.Name))
                     .Take(40);
-                DelDbg($"FOCUS {afx(e.OldFocus)} -> {afx(e.NewFocus)}\n    " + string.Join("\n    ", frames));
+                DelDbg($"FOCUS {DescribeElement(e.OldFocus)} -> {DescribeElement(e.NewFocus)}\n    " + string.Join("\n    ", frames));
             }), true);
     }
 
@@ -447,12 +447,12 @@ public partial class MemoThreadView : UserControl
             var content = (mi?.EditContent ?? "");
             // Trailing CR and LF are trimmed so the rebuilt document gets no empty last paragraph
             // and the caret lands after the last real character.
-            var content2 = content.TrimEnd('\r', '\n');
+            var trimmed = content.TrimEnd('\r', '\n');
             _suppressEditCodeHighlight = true;
             try
             {
                 rich.Document.Blocks.Clear();
-                foreach (var para in BuildHighlightedParagraphs(content2, lang))
+                foreach (var para in BuildHighlightedParagraphs(trimmed, lang))
                     rich.Document.Blocks.Add(para);
             }
             finally
@@ -493,8 +493,8 @@ public partial class MemoThreadView : UserControl
                 // Use _editingCodeRich (may have changed to a different rich box)
                 var r = _editingCodeRich;
                 if (r == null || !r.IsVisible) return;
-                var mi2 = r.DataContext as MemoMessage;
-                var lang = (mi2?.EditLanguage ?? "code").ToLowerInvariant();
+                var mi = r.DataContext as MemoMessage;
+                var lang = (mi?.EditLanguage ?? "code").ToLowerInvariant();
                 _suppressEditCodeHighlight = true;
                 try
                 {

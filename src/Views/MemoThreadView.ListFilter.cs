@@ -211,7 +211,7 @@ public partial class MemoThreadView : UserControl
             return true;
         }
 
-        if (DataContext is IRoomVm vm2 && vm2.HideChecked && msg.Checked)
+        if (DataContext is IRoomVm vm && vm.HideChecked && msg.Checked)
             return false;
 
         if (!hasSearch) return true;

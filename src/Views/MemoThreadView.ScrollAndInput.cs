@@ -434,8 +434,8 @@ namespace ElneRo.Views
             if ((Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt)
             {
                 // While Alt is held, WPF reports Key.System and puts the real key in SystemKey.
-                var kk = e.Key == Key.System ? e.SystemKey : e.Key;
-                string? lang = kk switch
+                var key = e.Key == Key.System ? e.SystemKey : e.Key;
+                string? lang = key switch
                 {
                     Key.C => "code", Key.S => "sql", Key.X => "xml", Key.J => "json", _ => null
                 };
@@ -636,7 +636,7 @@ namespace ElneRo.Views
         {
             CodeInputContainer.Visibility = Visibility.Collapsed;
             InputBox.Visibility = Visibility.Visible;
-            if (applyToVm && DataContext is IRoomVm ctx2)
+            if (applyToVm && DataContext is IRoomVm ctx)
             {
                 _suppressSync = true;
                 // The code text is rebuilt as one zero-margin paragraph of Runs joined by
@@ -656,7 +656,7 @@ namespace ElneRo.Views
                     }
                     InputBox.Document.Blocks.Add(p);
                 }
-                ctx2.NewMemoText = GetMarkupFromDocument(InputBox);
+                ctx.NewMemoText = GetMarkupFromDocument(InputBox);
                 _suppressSync = false;
             }
         }

@@ -26,7 +26,6 @@ using ElneRo.Behaviors;
 using Path = System.IO.Path;
 using WpfButton = System.Windows.Controls.Button;
 using WpfColor = System.Windows.Media.Color;
-using WpfForm = System.Windows.Forms;
 using WpfProgressBar = System.Windows.Controls.ProgressBar;
 using WpfTextBlock = System.Windows.Controls.TextBlock;
 
