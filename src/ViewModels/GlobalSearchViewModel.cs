@@ -765,9 +765,9 @@ public partial class GlobalSearchViewModel : ObservableObject
         // The expiry text appears only when the creation time is known and the file has an expiry;
         // it is the local creation day plus 30 days. Empty parts are dropped, so a file with no
         // expiry shows only its size.
-        string parts0 = createdLocal is DateTime c && file.HasExpiry
+        string expiry = createdLocal is DateTime c && file.HasExpiry
             ? $"만료일자 {c.Date.AddDays(30):yyyy.MM.dd}" : "";
-        return string.Join(" / ", new[] { file.SizeDisplay, parts0 }.Where(s => s.Length > 0));
+        return string.Join(" / ", new[] { file.SizeDisplay, expiry }.Where(s => s.Length > 0));
     }
 
     // 미리보기 안으로 들어간다 — 찾은 메모나 맨 아래 칸에 선다.

@@ -34,7 +34,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
              .Select(m => (m.Id, BuildSearchableContent(m.Content), m.Attachment, m.CreatedAt, m.Checked))
              .ToList();
 
-    private bool IsOpSync(string pid, string groupId)
+    private bool IsProjectInGroup(string pid, string groupId)
     {
         var pr = FindProject(pid);
         // A project that cannot be found yields false instead of throwing.

@@ -214,16 +214,16 @@ public partial class MainViewModel : ObservableObject, IRoomVm
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     var successSet = new HashSet<string>(successIds);
-                    int rem = 0;
+                    int removed = 0;
                     for (int i = MemoMessages.Count - 1; i >= 0; i--)
                     {
                         if (successSet.Contains(MemoMessages[i].Id))
                         {
                             MemoMessages.RemoveAt(i);
-                            rem++;
+                            removed++;
                         }
                     }
-                    if (rem > 0)
+                    if (removed > 0)
                     {
                         RebuildDisplayList();
                         if (sourceRoom != null) RefreshRoomPreviewFromMemos(sourceRoom);

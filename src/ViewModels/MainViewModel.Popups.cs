@@ -275,9 +275,9 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             if (!_bringingToMain)
             {
                 if (SelectedThreadRoom?.Id == room.Id
-                    && win.DataContext is PopupRoomVm pvm)
+                    && win.DataContext is PopupRoomVm popupVm)
                 {
-                    RoomVmHelpers.ApplyCarryOver(this, RoomVmHelpers.CaptureCarryOver(pvm));
+                    RoomVmHelpers.ApplyCarryOver(this, RoomVmHelpers.CaptureCarryOver(popupVm));
                 }
             }
             OnPropertyChanged(nameof(IsSelectedRoomOpenAsPopup));
@@ -298,8 +298,8 @@ public partial class MainViewModel : ObservableObject, IRoomVm
 
         // The state is captured before `Close`, because the window's view model is not read again
         // after it closes.
-        RoomVmHelpers.RoomCarryOver? carry = (win.DataContext as PopupRoomVm) is { } ppvm
-            ? RoomVmHelpers.CaptureCarryOver(ppvm) : null;
+        RoomVmHelpers.RoomCarryOver? carry = win.DataContext is PopupRoomVm popupVm
+            ? RoomVmHelpers.CaptureCarryOver(popupVm) : null;
         // The flag is set only around `Close`, because the `Closed` handler checks it during that
         // call.
         _bringingToMain = true;
