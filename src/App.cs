@@ -1589,7 +1589,7 @@ namespace ElneRo
                     // 짧은 PowerShell로 현재 프로세스가 완전히 사라진 직후 새 exe를 실행한다.
                     var escaped = exe.Replace("'", "''");
                     var currentPid = Environment.ProcessId;
-                    var ps1 = Path.Combine(Path.GetTempPath(), $"tellator_restart.ps1");
+                    var ps1 = Path.Combine(Path.GetTempPath(), "tellator_restart.ps1");
                     File.WriteAllText(ps1,
                         $"$target = {currentPid}\n" +
                         "for ($i = 0; $i -lt 50; $i++) {\n" +
@@ -1597,7 +1597,7 @@ namespace ElneRo
                         "  Start-Sleep -Milliseconds 100\n" +
                         "}\n" +
                         $"Start-Process -FilePath '{escaped}' -WorkingDirectory (Split-Path '{escaped}')\n" +
-                        $"Remove-Item -LiteralPath $MyInvocation.MyCommand.Path -ErrorAction SilentlyContinue\n",
+                        "Remove-Item -LiteralPath $MyInvocation.MyCommand.Path -ErrorAction SilentlyContinue\n",
                         ScriptFile.Ps1);
                     Process.Start(new ProcessStartInfo
                     {
@@ -1651,13 +1651,13 @@ namespace ElneRo
 
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
             var root = doc.RootElement;
-            var sb = root.GetProperty("Supabase");
+            var supabase = root.GetProperty("Supabase");
             // Upload 섹션·ProxyUrl은 선택 사항(아직 배치 전이면 비어 있음)
-            var uploadProxyUrl = root.TryGetProperty("Upload", out var upl) && upl.TryGetProperty("ProxyUrl", out var pu)
-                ? (pu.GetString() ?? "") : "";
+            var uploadProxyUrl = root.TryGetProperty("Upload", out var upload) && upload.TryGetProperty("ProxyUrl", out var proxyUrl)
+                ? (proxyUrl.GetString() ?? "") : "";
             return (
-                sb.GetProperty("Url").GetString()!,
-                sb.GetProperty("AnonKey").GetString()!,
+                supabase.GetProperty("Url").GetString()!,
+                supabase.GetProperty("AnonKey").GetString()!,
                 uploadProxyUrl
             );
         }

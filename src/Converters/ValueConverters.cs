@@ -97,7 +97,7 @@ namespace ElneRo.Converters
     }
 
     /// <summary>
-    /// Shows a text line only when its exact text is a MarkTable block.
+    /// Shows a text line only when its exact text is a table block.
     /// Inputs: [0] = ContentText.
     /// </summary>
     public class TableBlockVisibilityMultiConverter : IMultiValueConverter
@@ -113,7 +113,7 @@ namespace ElneRo.Converters
     }
 
     /// <summary>
-    /// Shows a text line only when its exact text is a MarkTodo block.
+    /// Shows a text line only when its exact text is a todo block.
     /// Inputs: [0] = ContentText.
     /// </summary>
     public class TodoBlockVisibilityMultiConverter : IMultiValueConverter
@@ -236,8 +236,7 @@ namespace ElneRo.Converters
             if (values[1] is not IList list || list.Count == 0)
                 return new Thickness(0);
             // When the toggles are not bound, the divider counts as visible.
-            bool dividerVisible = values.Length <= 4 || !(values[3] is bool b0 && b0 ||
-                                             values[4] is bool b1 && b1);
+            bool dividerVisible = values.Length <= 4 || !(values[3] is true || values[4] is true);
             int top = FirstItemTop(list, values[0], dividerVisible);
             // This check also uses reference identity, so an equal but distinct object in last
             // place gets no bottom inset; a one-item list without a divider gets both insets.

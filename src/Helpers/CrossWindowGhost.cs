@@ -26,7 +26,7 @@ public sealed class CrossWindowGhost : IDisposable
             dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
         bmp.Render(element);
         bmp.Freeze();
-        _grab = Mouse(element) is { } p ? p : new Point(handleOffset, 0);
+        _grab = Mouse(element) ?? new Point(handleOffset, 0);
 
         var root = new Grid();
         root.Children.Add(new Image { Source = bmp, Width = w, Height = h, Opacity = opacity });
