@@ -798,14 +798,19 @@ public class SupabaseService
     }
 
     /// <summary>
-    /// Sets updated_at to the current UTC time without changing any other column.
+    /// Sets updated_at to the current UTC time without changing any other column. A failure is
+    /// ignored: rooms are touched only after their own write is stored.
     /// </summary>
     public async Task TouchThreadRoomAsync(string id)
     {
-        await _client!.From<ThreadRoomRow>()
-            .Filter("id", Supabase.Postgrest.Constants.Operator.Equals, id)
-            .Set(x => x.UpdatedAt!, DateTime.UtcNow.ToString("o"))
-            .Update();
+        try
+        {
+            await _client!.From<ThreadRoomRow>()
+                .Filter("id", Supabase.Postgrest.Constants.Operator.Equals, id)
+                .Set(x => x.UpdatedAt!, DateTime.UtcNow.ToString("o"))
+                .Update();
+        }
+        catch { /* ignore failure */ }
     }
 
     /// <summary>

@@ -98,7 +98,7 @@ namespace ElneRo.ViewModels
                     ConfirmDialog.Alert("업로드 오류", $"'{fileName}' 파일 업로드에 실패했습니다.\n{ex.Message}", "확인", "IconPaperclip"));
                 return;
             }
-            try { await _supabase.TouchThreadRoomAsync(room.Id); } catch { /* ignore failure */ }
+            await _supabase.TouchThreadRoomAsync(room.Id);
             tempMsg.IsSending = false;
             RemovePendingUpload(room.Id, tempMsg);
 

@@ -158,7 +158,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         }
 
         // ── 4) Refresh the target room's timestamp ──
-        try { await _supabase.TouchThreadRoomAsync(targetRoomId); } catch { /* ignore failure */ }
+        await _supabase.TouchThreadRoomAsync(targetRoomId);
 
         // ── 5) Cache sync & room list refresh ──
         // Reflect successful moves in the cache too (otherwise we get duplicates when going back to

@@ -192,7 +192,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             memo = await _supabase.AddMemoAsync(room.Id, encryptedContent, false, hasAttachment, attachmentBytes: fileSize, tagIds: tagIds, parentId: parentId);
             // 전송 성공 → 네트워크 정상 신호
             ConnectivityService.Instance.ReportSuccess();
-            try { await _supabase.TouchThreadRoomAsync(room.Id); } catch { /* ignore failure: the memo is stored */ }
+            await _supabase.TouchThreadRoomAsync(room.Id);
         }
         catch (Exception sendEx)
         {

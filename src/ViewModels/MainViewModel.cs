@@ -389,7 +389,7 @@ namespace ElneRo.ViewModels
                 ConnectivityService.Instance.ReportSuccess();
                 // Updating the room's timestamp follows a successful insert; a failure there is
                 // ignored, since the memo is already stored.
-                try { await _supabase.TouchThreadRoomAsync(m.ThreadRoomId); } catch { /* ignore failure */ }
+                await _supabase.TouchThreadRoomAsync(m.ThreadRoomId);
                 // A negative index means the bubble is not in the visible list, for example
                 // because the user switched rooms.
                 var idx = MemoMessages.IndexOf(m);

@@ -140,7 +140,7 @@ public partial class PopupRoomVm : ObservableObject, IRoomVm
     {
         if (_keyStore.GetKey() is not { } key) return;
         var row = await _supabase.AddMemoAsync(roomId, CryptoService.Encrypt(key, content), @checked, hasAttachment, bytes, tagIds, parentId);
-        try { await _supabase.TouchThreadRoomAsync(roomId); } catch { /* ignore failure: the memo is stored */ }
+        await _supabase.TouchThreadRoomAsync(roomId);
         if (roomId != RoomId || MemoMessages.Any(m => m.Id == row.Id)) return;
         MemoMessages.Add(FromRow(row, content));
         Rebuild();
