@@ -302,19 +302,20 @@ namespace ElneRo.ViewModels
             var toWrite = new List<MemoMessage>();
             foreach (var m in msgs)
             {
+                var tapWaiting = false;
                 if (_checkDebounce.TryGetValue(m.Id, out var debounce))
                 {
                     debounce.Cancel();
                     debounce.Dispose();
-                    toWrite.Add(m);
+                    tapWaiting = true;
                 }
                 // Removed even when no timer existed, so no stale entry survives.
                 _checkDebounce.Remove(m.Id);
                 // Only memos whose value changes here or whose tap was still waiting are written
                 // below, so a failed write never reverts a memo the server already holds.
+                if (tapWaiting || m.Checked != value) toWrite.Add(m);
                 if (m.Checked != value)
                 {
-                    if (!toWrite.Contains(m)) toWrite.Add(m);
                     m.Checked = value;
                     MarkLocalCheckedWrite(m.Id, value);
                     MirrorSearchCacheChecked(m.Id, value);
