@@ -56,9 +56,11 @@ app.MapPost("/rest/v1/rpc/{fn}", async (HttpContext ctx, string fn) =>
 app.MapGet("/rest/v1/{table}", async (HttpContext ctx, string table) =>
     await Text(ctx, await rest.SelectAsync(table, ctx.Request.Query, auth.UserOf(ctx.Request)?.Id)));
 app.MapPost("/rest/v1/{table}", async (HttpContext ctx, string table) =>
+{
+    var prefer = ctx.Request.Headers["Prefer"].ToString();
     await Text(ctx, await rest.InsertAsync(table, await Body(ctx),
-        ctx.Request.Headers["Prefer"].ToString().Contains("resolution=merge-duplicates"), Signed(ctx),
-        ctx.Request.Headers["Prefer"].ToString().Contains("resolution=ignore-duplicates"))));
+        prefer.Contains("resolution=merge-duplicates"), Signed(ctx), prefer.Contains("resolution=ignore-duplicates")));
+});
 app.MapMethods("/rest/v1/{table}", ["PATCH"], async (HttpContext ctx, string table) =>
     await Text(ctx, await rest.UpdateAsync(table, ctx.Request.Query,
         (JsonObject?)await Body(ctx) ?? throw new ApiError(400, "body must be an object"), Signed(ctx))));
